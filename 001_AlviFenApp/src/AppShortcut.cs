@@ -1,0 +1,13 @@
+namespace AlviFen.App;
+
+public enum AppShortcut
+{
+    None,
+    NewTab,
+    CommandPalette,
+    SumCurrentColumn,
+    ListTables,
+    ListProcedures,
+    ListFunctions,
+    ListTriggers
+}

@@ -1,0 +1,13 @@
+namespace AlviFen.App;
+
+public enum GridCopySpecialKind
+{
+    WithColumnNames,
+    ColumnNames,
+    ColumnNamesAndTypes,
+    FormattedText,
+    Delimited,
+    Xml,
+    Html,
+    ResultQuery
+}

@@ -1,0 +1,9 @@
+namespace AlviFen.App;
+
+public enum ScriptKind
+{
+    Select,
+    Insert,
+    Update,
+    Delete
+}

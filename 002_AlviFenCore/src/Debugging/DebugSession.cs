@@ -1,0 +1,1 @@
+namespace AlviFen.Core.Debugging;public enum DebugSessionState{Draft,Ready,Running,Completed,Failed}
