@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 using FastColoredTextBoxNS;
+using AlviFen.Core.Editing;
 
 namespace AlviFen.App;
 

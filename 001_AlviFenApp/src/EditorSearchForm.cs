@@ -8,7 +8,7 @@ namespace AlviFen.App;
 public sealed class EditorSearchForm : Form
 {
     private readonly FastColoredTextBox _editor;
-    private readonly TextBox _search = new();
+    private readonly PlaceholderTextBox _search = new();
     private readonly Label _count = new();
     private readonly ListBox _list = new();
     private readonly Button _prev = new() { Text = "Anterior", Width = 86 };

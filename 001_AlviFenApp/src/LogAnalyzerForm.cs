@@ -8,7 +8,7 @@ public sealed class LogAnalyzerForm : Form
   private readonly CheckBox _sinceCp = new() { Text = "Só desde o checkpoint (-f)", AutoSize = true };
   private readonly CheckBox _uncommitted = new() { Text = "Incluir não-commitadas (-a)", AutoSize = true };
   private readonly Button _run = new() { Text = "Analisar", Width = 100 };
-  private readonly TextBox _filter = new() { PlaceholderText = "🔎  filtrar (tabela, usuário, INSERT/UPDATE/DELETE, data...)" };
+  private readonly PlaceholderTextBox _filter = new() { PlaceholderText = "🔎  filtrar (tabela, usuário, INSERT/UPDATE/DELETE, data...)" };
   private readonly TextBox _viewer = new()
   {
     Multiline = true,

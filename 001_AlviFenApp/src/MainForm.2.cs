@@ -10,7 +10,6 @@ using FastColoredTextBoxNS;
 using AlviFen.Core.Connections;
 using AlviFen.Core.Editing;
 using AlviFen.Core.Ipc;
-using AlviFen.Core.Schema;
 
 namespace AlviFen.App;
 

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using FastColoredTextBoxNS;
 using AlviFen.Core;
+using AlviFen.Core.Editing;
 using AlviFen.Core.Ipc;
 
 namespace AlviFen.App;
@@ -162,7 +163,7 @@ public sealed partial class MainForm : Form
         sql = RepairSqlEncodingBeforeExecution(tab, sql);
 
         await EnsureTabConnectionAsync(tab);
-        if (_client == null) { SetStatus("Sem conexão para executar.", isError: true); return null; }
+        if (_client == null) { SetStatus("Sem conexão para executar.", error: true); return null; }
 
         tab.SnapshotEditor();
         SetBusy(true);
@@ -205,14 +206,14 @@ public sealed partial class MainForm : Form
             tab.BindResults(results, sources);
 
             var firstError = results.FirstOrDefault(r => r.Kind == QueryOutcome.ResultKind.Error);
-            int gridCount = results.Count(r => r.Kind == QueryOutcome.ResultKind.Grid);
-            long totalRows = results.Where(r => r.Kind == QueryOutcome.ResultKind.Grid).Sum(r => (long)r.RowCount);
+            int gridCount = results.Count(r => r.Kind == QueryOutcome.ResultKind.Rows);
+            long totalRows = results.Where(r => r.Kind == QueryOutcome.ResultKind.Rows).Sum(r => (long)r.RowCount);
             long totalMs = results.Count > 0 ? results.Max(r => r.ElapsedMs) : 0;
 
             if (firstError is not null)
             {
                 string parens = string.IsNullOrEmpty(firstError.SqlState) ? "" : $"[{firstError.SqlState}] ";
-                SetStatus($"Erro: {parens}{firstError.Error}", isError: true);
+                SetStatus($"Erro: {parens}{firstError.Error}", error: true);
             }
             else if (gridCount > 1)
             {
@@ -221,7 +222,7 @@ public sealed partial class MainForm : Form
             }
             else if (gridCount == 1)
             {
-                var g = results.First(r => r.Kind == QueryOutcome.ResultKind.Grid);
+                var g = results.First(r => r.Kind == QueryOutcome.ResultKind.Rows);
                 _rowsLabel.Text = $"{g.RowCount} linha(s)" + (g.Truncated ? $" (limitado a {MaxRows})" : "");
                 SetStatus($"OK em {g.ElapsedMs} ms.");
             }
@@ -238,7 +239,7 @@ public sealed partial class MainForm : Form
             _server.ReportAuditAsync(BuildAuditDto(sql, results));
             return results;
         }
-        catch (Exception ex) { SetStatus("Erro: " + ex.Message, isError: true); return null; }
+        catch (Exception ex) { SetStatus("Erro: " + ex.Message, error: true); return null; }
         finally { SetBusy(false); }
     }
 
@@ -263,7 +264,7 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < results.Count && i < sources.Count; i++)
         {
             var result = results[i];
-            if (result.Kind != QueryOutcome.ResultKind.Grid || result.Columns.Count == 0) continue;
+            if (result.Kind != QueryOutcome.ResultKind.Rows || result.Columns.Count == 0) continue;
             var source = ResolveSourceObject(sources[i]);
             if (source == null) continue;
 
@@ -309,7 +310,7 @@ public sealed partial class MainForm : Form
 
     private static string[] SplitSqlSource(string source)
     {
-        return source.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        return source.Split('.', StringSplitOptions.RemoveEmptyEntries)
             .Select(UnquoteIdentifier)
             .Where(s => s.Length > 0)
             .ToArray();
@@ -400,7 +401,7 @@ public sealed partial class MainForm : Form
         if (string.IsNullOrWhiteSpace(name)) return;
         _saved.Add(name.Trim(), sql, Active.SummedColumns, Active.ColumnOrder);
         RefreshSavedList();
-        SetStatus($"Consulta '{name.Trim()}' salva.", isError: false);
+        SetStatus($"Consulta '{name.Trim()}' salva.", error: false);
     }
 
     private void OpenSelectedSavedQuery()
@@ -509,10 +510,10 @@ public sealed partial class MainForm : Form
     private async Task<bool> EnsureLoggedInAsync()
     {
         if (_server.IsLoggedIn || SecureStore.Load() != null) return true;
-        SetStatus("Entre na sua conta para usar o AlviFen.", isError: true);
+        SetStatus("Entre na sua conta para usar o AlviFen.", error: true);
         await ToggleLoginAsync();
         if (_server.IsLoggedIn || SecureStore.Load() != null) return true;
-        SetStatus("É necessário entrar na conta para usar o sistema.", isError: true);
+        SetStatus("É necessário entrar na conta para usar o sistema.", error: true);
         return false;
     }
 
@@ -521,7 +522,7 @@ public sealed partial class MainForm : Form
     {
         // Sessão persistida: reconecta em silêncio antes de bater na porta.
         var creds = SecureStore.Load();
-        if (creds != null && (await _server.LoginAsync(creds.Email, creds.Password)).Ok)
+        if (creds != null && (await _server.LoginAsync(creds.Email, creds.Password)).ok)
         {
             UpdateLoginButton();
             SetStatus("Conectado ao servidor como " + _server.UserName + ".");
@@ -549,7 +550,7 @@ public sealed partial class MainForm : Form
         }
         var creds = SecureStore.Load();
         if (creds == null) return;
-        if ((await _server.LoginAsync(creds.Email, creds.Password)).Ok)
+        if ((await _server.LoginAsync(creds.Email, creds.Password)).ok)
         {
             UpdateLoginButton();
             SetStatus("Reconectado ao servidor como " + _server.UserName + ". Sincronizando...");

@@ -2,6 +2,7 @@ using System.Windows.Forms;
 using System.Linq;
 using AlviFen.Core.Connections;
 using AlviFen.Core.Ipc;
+using AlviFen.Core.Backend;
 
 namespace AlviFen.App;
 
@@ -68,7 +69,7 @@ public sealed partial class MainForm : Form
     private readonly HistoryStore _history = new();
     private const string DefaultServerUrl = "https://sql.studio.example";
     private readonly ToolStripButton _loginButton = new();
-    private readonly ServerClient _server = new(DefaultServerUrl);
+    private readonly ServerClient _server;
     private readonly System.Windows.Forms.Timer _sessionTimer = new() { Interval = 90000 };
     private readonly System.Windows.Forms.Timer _autosaveTimer = new() { Interval = 15000 };
     private bool _tabsDirty;
@@ -91,6 +92,7 @@ public sealed partial class MainForm : Form
 
     public MainForm()
     {
+        _server = new(string.IsNullOrWhiteSpace(_settings.ServerUrl) ? DefaultServerUrl : _settings.ServerUrl);
         Text = "AlviFen";
         var appIcon = LoadAppIcon();
         if (appIcon is not null)
@@ -146,7 +148,7 @@ public sealed partial class MainForm : Form
             AutocompleteTables,
             table => AutocompleteColumns(table),
             RequestColumns,
-            (sql, analysisOnly) => _ = ExecuteAsync(sql, analysisOnly, tab),
+            SetStatus,
             (t, sql) => ExecuteGridModifyAsync(t, sql));
         if (!string.IsNullOrEmpty(sql)) tab.Editor.Text = sql;
         if (summed is not null || order is not null || collapsedResults is not null) tab.SetTabLayout(summed, order, collapsedResults);
@@ -157,7 +159,7 @@ public sealed partial class MainForm : Form
         tab.AnalysisMarkersChanged += AnalysisMarkersEdit;
         tab.Editor.KeyUp += (s, e) =>
         {
-            if (e.KeyCode == Keys.At && ((Control.ModifierKeys & Keys.Shift) == Keys.Shift || e.KeyValue == 50))
+            if (e.KeyCode == Keys.D2 && ((Control.ModifierKeys & Keys.Shift) == Keys.Shift || MentionFragmentAtCursor(tab) is not null))
             {
                 var frag = MentionFragmentAtCursor(tab);
                 tab.ShowMentionNames(frag is null
@@ -188,7 +190,7 @@ public sealed partial class MainForm : Form
     {
         if (_settings.RestoreTabs && _settings.Tabs is { Count: > 0 } tabs)
         {
-            foreach (var t in _settings.Tabs) AddQueryTab(t.Name, t.Sql, t.Summed, t.ColumnOrder, t.ConnKey, t.CollapsedResults, t.AnalysisMarkers);
+            foreach (var t in _settings.Tabs) AddQueryTab(t.Name, t.Sql, t.Summed, t.ColumnOrder, t.ConnKey, t.CollapsedResults, t.AnalysisMarkers?.Select(m => new SqlAnalysisMarker { Line = m.Line, Shortcut = m.Shortcut, Note = m.Note }));
             if (_tabs.TabPages.Count > 0) _tabs.SelectedIndex = 0;
         }
         else AddQueryTab();

@@ -212,10 +212,10 @@ public sealed class NotebookDebugTab : TabPage
 
     private static string KindLabel(DebugStepKind kind) => kind switch
     {
-        DebugStepKind.TempTable => "TEMP TABLE",
-        DebugStepKind.SelectInto => "SELECT INTO",
-        DebugStepKind.SelectVariable => "SELECT VAR",
-        DebugStepKind.Set => "SET",
+        DebugStepKind.DeclareTempTable => "TEMP TABLE",
+        DebugStepKind.SelectIntoTemp => "SELECT INTO",
+        DebugStepKind.SelectIntoVariable => "SELECT VAR",
+        DebugStepKind.SetVariable => "SET",
         DebugStepKind.Insert => "INSERT",
         DebugStepKind.Update => "UPDATE",
         DebugStepKind.Delete => "DELETE",
@@ -223,7 +223,7 @@ public sealed class NotebookDebugTab : TabPage
         DebugStepKind.ElseIf => "ELSEIF",
         DebugStepKind.Else => "ELSE",
         DebugStepKind.Call => "CALL",
-        DebugStepKind.Select => "SELECT FINAL",
+        DebugStepKind.SelectFinal => "SELECT FINAL",
         _ => "SQL",
     };
 

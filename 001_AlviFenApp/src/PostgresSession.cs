@@ -35,7 +35,7 @@ public sealed class PostgresSession : IDbSession
         var list = new List<string>();
         await using var conn = new NpgsqlConnection(ConnString(host, port, user, password, defaultDb));
         await conn.OpenAsync(ct);
-        await using var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE datistemplate = false AND datallowconn ORDER BY datname", conn);
+        using var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE datistemplate = false AND datallowconn ORDER BY datname", conn);
         await using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct)) list.Add(r.GetString(0));
         return list;
@@ -111,7 +111,7 @@ public sealed class PostgresSession : IDbSession
         await _gate.WaitAsync(ct);
         try
         {
-            await using var cmd = new NpgsqlCommand(sql, _conn);
+            using var cmd = new NpgsqlCommand(sql, _conn);
             var list = new List<DbObject>();
             await using var r = await cmd.ExecuteReaderAsync(ct);
             while (await r.ReadAsync(ct)) list.Add(new DbObject { Schema = r.GetString(0), Name = r.GetString(1) });
@@ -133,7 +133,7 @@ public sealed class PostgresSession : IDbSession
                 "FROM information_schema.columns c " +
                 "WHERE c.table_schema=@s AND c.table_name=@t " +
                 "ORDER BY c.ordinal_position";
-            await using var cmd = new NpgsqlCommand(sql, _conn);
+            using var cmd = new NpgsqlCommand(sql, _conn);
             cmd.Parameters.AddWithValue("@s", string.IsNullOrEmpty(schema) ? "public" : schema);
             cmd.Parameters.AddWithValue("@t", table);
             var cols = new List<ColumnInfo>();
@@ -170,7 +170,7 @@ public sealed class PostgresSession : IDbSession
         await _gate.WaitAsync(ct);
         try
         {
-            await using var cmd = new NpgsqlCommand(sql, _conn);
+            using var cmd = new NpgsqlCommand(sql, _conn);
             cmd.Parameters.AddWithValue("@s", s); cmd.Parameters.AddWithValue("@n", name);
             var obj = await cmd.ExecuteScalarAsync(ct);
             return obj is string ddl
@@ -190,7 +190,7 @@ public sealed class PostgresSession : IDbSession
                 "JOIN information_schema.columns b ON a.column_name=b.column_name " +
                 "WHERE a.table_name=@a AND b.table_name=@b AND a.table_schema NOT IN ('pg_catalog','information_schema') " +
                 "ORDER BY a.ordinal_position";
-            await using var cmd = new NpgsqlCommand(sql, _conn);
+            using var cmd = new NpgsqlCommand(sql, _conn);
             cmd.Parameters.AddWithValue("@a", tableA); cmd.Parameters.AddWithValue("@b", tableB);
             var rows = new List<string[]>();
             await using var r = await cmd.ExecuteReaderAsync(ct);

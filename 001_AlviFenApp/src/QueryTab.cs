@@ -12,6 +12,8 @@ public sealed class QueryTab : TabPage
     private readonly List<ResultGrid> _grids = [];
     private readonly SqlSyntax _syntax;
     private readonly AutocompleteMenu _ac;
+    private readonly AutocompleteMenu _mentionAc;
+    private IReadOnlyList<string> _mentionNames = [];
     private readonly Action<string, bool> _setStatus;
     private readonly Func<QueryTab, string, Task<GridModifyResult>> _executeGridModify;
     private Theme _theme;
@@ -153,6 +155,23 @@ public sealed class QueryTab : TabPage
         };
         _ac.Items.SetAutocompleteItems(new SqlAutocompleteSource(Editor, tablesProvider, cachedColumns, requestColumns));
 
+        // Lista de menção (@): só abre por ShowMentionNames; a escolha substitui "@fragmento".
+        _mentionAc = new AutocompleteMenu(Editor)
+        {
+            MinFragmentLength = int.MaxValue,
+            AllowTabKey = true,
+            AppearInterval = 100,
+            SearchPattern = @"[@\w]"
+        };
+        _mentionAc.Items.SetAutocompleteItems(MentionItems());
+
+        // Enter simples: ';' automático na linha anterior, depois que a quebra de linha entrou.
+        Editor.KeyDown += (_, e) =>
+        {
+            if (e.KeyCode == Keys.Enter && e.Modifiers == Keys.None && !e.Handled)
+                BeginInvoke(new Action(TryAutoSemicolonOnEnter));
+        };
+
         // Ctrl+V de célula copiada da grade: troca o texto bruto pelo literal SQL.
         Editor.Pasting += (_, e) =>
         {
@@ -165,6 +184,19 @@ public sealed class QueryTab : TabPage
         };
 
         ApplyTheme(theme);
+    }
+
+    /// <summary>Depois de digitar '@': mostra os nomes recebidos junto ao cursor.</summary>
+    public void ShowMentionNames(IReadOnlyList<string> names)
+    {
+        _mentionNames = names;
+        if (names.Count > 0) _mentionAc.Show(true);
+    }
+
+    private IEnumerable<AutocompleteItem> MentionItems()
+    {
+        foreach (var name in _mentionNames)
+            yield return new MentionItem(name);
     }
 
     public void AssignAnalysisShortcut(int shortcut)
@@ -372,7 +404,7 @@ public sealed class QueryTab : TabPage
                 ? savedHeight
                 : BlockHeight(results[capturedIdx]);
             if (_collapsedResultIndexes.Contains(capturedIdx))
-                rg.SetCollapsed(true, saveHeight: false);
+                rg.SetCollapsed(true, raiseEvent: false);
             rg.SizeChanged += (_, _) =>
             {
                 // Só guarda tamanho manual quando o bloco está expandido no
@@ -438,7 +470,7 @@ public sealed class QueryTab : TabPage
         var i = _resultNav.SelectedIndex;
         if (i < 0 || i >= _grids.Count) return;
         var rg = _grids[i];
-        if (rg.IsCollapsed) rg.SetCollapsed(false, saveHeight: true);
+        if (rg.IsCollapsed) rg.SetCollapsed(false, raiseEvent: true);
         try { _resultsHost.ScrollControlIntoView(rg); } catch { }
         for (var k = 0; k < _grids.Count; k++)
             _grids[k].SetActive(k == i);
@@ -623,6 +655,10 @@ public sealed class QueryTab : TabPage
         _ac.ForeColor = t.ListText;
         _ac.SelectedColor = t.SelectionBack;
         _ac.HoveredColor = t.AltRowBack;
+        _mentionAc.BackColor = t.ListBack;
+        _mentionAc.ForeColor = t.ListText;
+        _mentionAc.SelectedColor = t.SelectionBack;
+        _mentionAc.HoveredColor = t.AltRowBack;
 
         foreach (var g in _grids)
             g.ApplyTheme(t);

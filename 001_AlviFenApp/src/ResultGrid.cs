@@ -4,6 +4,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
+using AlviFen.Core.Exporting;
 using AlviFen.Core.Ipc;
 using Timer = System.Windows.Forms.Timer;
 
@@ -41,7 +42,7 @@ public sealed class ResultGrid : UserControl
     private int _sortColumn = -1;           // -1 = ordem natural (saída da query)
     private bool _sortAscending = true;
     private TextViewerForm? _viewer;
-    private Theme _theme = ThemePalette.Dark;
+    private Theme _theme = Theme.Dark;
     private string _source = "";
     private bool _modifyEnabled;
     private bool _pushingCellValue;
@@ -111,18 +112,63 @@ public sealed class ResultGrid : UserControl
     }
 
     public ResultGrid(
-        QueryOutcome outcome,
-        string title,
         Action<string, bool> setStatus,
         Action<string> insertSql,
-        string source = "",
-        Func<string, Task<GridModifyResult>>? executeModify = null,
-        Theme? theme = null)
+        Func<string, Task<GridModifyResult>>? executeModify = null)
     {
         _setStatus = setStatus;
         _insertSql = insertSql;
-        _theme = theme ?? ThemePalette.Dark;
+        _executeModify = executeModify;
         _suppressLayoutEvents = true;
+
+        // Cabeçalho (título + recolher/fechar), totais, alça de redimensionar e a grade virtual.
+        _header = new Label { Dock = DockStyle.Top, Height = CollapsedHeight, AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
+        _collapse = new Button { Text = "-", Dock = DockStyle.Right, Width = 28, FlatStyle = FlatStyle.Flat, TabStop = false };
+        _close = new Button { Text = "✕", Dock = DockStyle.Right, Width = 28, FlatStyle = FlatStyle.Flat, TabStop = false };
+        _collapse.FlatAppearance.BorderSize = 0; _close.FlatAppearance.BorderSize = 0;
+        _header.Controls.Add(_collapse); _header.Controls.Add(_close);
+        _header.ContextMenuStrip = new ContextMenuStrip();
+        _header.ContextMenuStrip.Items.Add("Copiar mensagem", null, OnCopyMessageClick);
+        _header.ContextMenuStrip.Items.Add("Ver mensagem...", null, OnViewMessageClick);
+        _totals = new Label { Dock = DockStyle.Bottom, Height = TotalsHeight, AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Visible = false };
+        _resizeGrip = new Panel { Dock = DockStyle.Bottom, Height = ResizeGripHeight, Cursor = Cursors.HSplit };
+        _grid = new DataGridView
+        {
+            Dock = DockStyle.Fill, VirtualMode = true, ReadOnly = true, BorderStyle = BorderStyle.None,
+            AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false,
+            AllowUserToOrderColumns = true, RowHeadersVisible = false,
+            SelectionMode = DataGridViewSelectionMode.CellSelect,
+            ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
+            ColumnHeadersHeight = ColumnHeaderHeight,
+        };
+        _grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+        _grid.RowTemplate.Height = 22;
+
+        _header.Click += OnTitleClick;
+        _header.DoubleClick += OnTitleDoubleClick;
+        _collapse.Click += OnCollapseClick;
+        _close.Click += OnCloseClick;
+        _totals.DoubleClick += OnTotalsDoubleClick;
+        foreach (Control c in new Control[] { _resizeGrip, _grid, this })
+        {
+            c.MouseMove += OnResizeGripMouseMove;
+            c.MouseDown += OnResizeGripMouseDown;
+            c.MouseUp += OnResizeGripMouseUp;
+        }
+        _grid.CellPainting += OnCellPainting;
+        _grid.CellValueNeeded += OnCellValueNeeded;
+        _grid.CellValuePushed += OnCellValuePushed;
+        _grid.ColumnHeaderMouseClick += (s, e) => { if (e.Button == MouseButtons.Left) OnHeaderClick(s, e); };
+        _grid.CellMouseDown += OnCellMouseDown;
+        _grid.CellDoubleClick += OnCellDoubleClick;
+        _grid.KeyDown += OnGridKeyDown;
+        _grid.Enter += OnGridEnter;
+        _grid.ColumnDisplayIndexChanged += OnColumnLayoutChanged;
+
+        Controls.Add(_grid);
+        Controls.Add(_totals);
+        Controls.Add(_resizeGrip);
+        Controls.Add(_header);
     }
 
     public void Bind(QueryOutcome outcome, string title, string source = "")
@@ -138,7 +184,7 @@ public sealed class ResultGrid : UserControl
         _summed.Clear();
         _totals.Visible = false;
 
-        if (outcome.Kind == QueryOutcomeKind.Rows)
+        if (outcome.Kind == QueryOutcome.ResultKind.Rows)
         {
             _rows = outcome.Rows;
             _colNames = outcome.Columns.Select(c => string.IsNullOrEmpty(c.Name) ? "(col)" : c.Name).ToList();

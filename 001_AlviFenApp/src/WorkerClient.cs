@@ -63,6 +63,14 @@ public sealed class WorkerClient : IAsyncDisposable, IDbSession
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
             await server.WaitForConnectionAsync(timeout.Token).ConfigureAwait(false);
+            await FrameProtocol.WriteAsync(server, new IpcMessage { Kind = IpcKind.Hello, ProtocolVersion = 2 }, timeout.Token).ConfigureAwait(false);
+            var hello = await FrameProtocol.ReadAsync(server, timeout.Token).ConfigureAwait(false);
+            if (hello?.Kind != IpcKind.HelloOk)
+            {
+                server.Dispose();
+                TryKill(process);
+                throw new InvalidOperationException(hello?.Error ?? "O worker encerrou durante o aperto de mão.");
+            }
         }
         catch (OperationCanceledException)
         {

@@ -27,8 +27,9 @@ public static class ConnectionStringFactory
     {
         if (string.IsNullOrWhiteSpace(connectionString)) return null;
         // ODBC keywords (e.g. DSN) are case-insensitive, so match DSN without regard to case.
-        foreach (string part in connectionString.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string entry in connectionString.Split(';', StringSplitOptions.RemoveEmptyEntries))
         {
+            string part = entry.Trim();
             int eq = part.IndexOf('=');
             if (eq <= 0) continue;
             if (part[..eq].Trim().Equals("DSN", StringComparison.OrdinalIgnoreCase))

@@ -2,6 +2,8 @@ namespace AlviFen.Core.Ipc;
 
 public static class IpcKind
 {
+    public const string Hello = "hello";
+    public const string HelloOk = "hello_ok";
     public const string Open = "open";
     public const string Execute = "execute";
     public const string Cancel = "cancel";
