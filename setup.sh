@@ -8,6 +8,7 @@ cd "$(dirname "$0")"
 bash stubs/sybase/setup.sh
 
 # OpenSSH em 127.0.0.1:2222 com uma chave feita aqui e o alias "alvifen-pg" no ~/.ssh/config.
+# Por esse alias o App acha o PostgreSQL local (5432) e entra com o usuário alvifen/alvifen criado acima.
 mkdir -p /run/sshd ~/.ssh && chmod 700 ~/.ssh
 ssh-keygen -A >/dev/null
 [ -f ~/.ssh/alvifen_ci ] || ssh-keygen -q -t ed25519 -N '' -f ~/.ssh/alvifen_ci
