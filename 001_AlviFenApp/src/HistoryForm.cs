@@ -70,7 +70,7 @@ public sealed class HistoryForm : Form
                 && !e.Connection.Contains(filter, StringComparison.OrdinalIgnoreCase)
                 && !e.Tab.Contains(filter, StringComparison.OrdinalIgnoreCase)) continue;
             var oneLine = string.Join(" ", e.Sql.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-            var item = new ListViewItem(e.When.ToString("dd/MM/yyyy HH:mm:ss")) { Tag = e };
+            var item = new ListViewItem(Tz.Format(e.When)) { Tag = e };
             item.SubItems.Add(e.Connection);
             item.SubItems.Add(e.Tab);
             item.SubItems.Add(e.ElapsedMs.ToString());

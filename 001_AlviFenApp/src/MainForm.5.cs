@@ -467,7 +467,7 @@ public sealed partial class MainForm : Form
         if (routines.Count > 0) sb.AppendLine("Procedures e functions: " + string.Join(", ", routines));
 
         var sql = Active?.Editor.Text ?? "";
-        foreach (var (table, _) in ParseFromJoin(sql))
+        foreach (var table in tables)
         {
             IReadOnlyList<string>? cols = null;
             try { cols = await GetAutocompleteColumnsAsync(table); }
