@@ -8,7 +8,7 @@ using AlviFen.Core.Exporting;
 namespace AlviFen.Tests;
 
 /// <summary>A janela principal contra o stand-in Sybase, o PostgreSQL e o MariaDB, com um %APPDATA% (XDG_CONFIG_HOME)
-/// próprio: sessão salva, servidor fora do ar. Roda sozinha: troca o ambiente do processo.</summary>
+/// próprio e a conta criada e entrada no substituto do servidor. Roda sozinha: troca o ambiente do processo.</summary>
 [CollectionDefinition(nameof(AppTests), DisableParallelization = true)]
 [Collection(nameof(AppTests))]
 public sealed class AppTests : IDisposable
@@ -16,15 +16,24 @@ public sealed class AppTests : IDisposable
     private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly string _config = Path.Combine(Path.GetTempPath(), "alvifen_apptests_" + Guid.NewGuid().ToString("N"));
 
+    private readonly ServerTests.StandIn _server;
+
     public AppTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+        int port = ServerTests.FreePort();
+        _server = new ServerTests.StandIn(port, []);
+        var url = $"http://127.0.0.1:{port}";
+        var client = new ServerClient(url);   // como a janela de login: cria a conta, entra e guarda a sessão
+        Assert.True(client.RegisterAsync("teste@alvifen", "senha", "Teste").Result.ok);
+        Assert.True(client.LoginAsync("teste@alvifen", "senha").Result.ok);
         SecureStore.Save(new("teste@alvifen", "senha"));
-        new AppSettings { ServerUrl = "http://127.0.0.1:9" }.Save();
+        new AppSettings { ServerUrl = url }.Save();
     }
 
     public void Dispose()
     {
+        _server.Dispose();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previous);
         try { Directory.Delete(_config, true); } catch { }
     }

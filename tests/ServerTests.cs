@@ -122,7 +122,7 @@ public sealed class ServerTests : IDisposable
         return s;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -137,7 +137,7 @@ public sealed class ServerTests : IDisposable
     }
 
     /// <summary>O exe de stubs/Server rodando sob mono; guarda as linhas que ele escreve.</summary>
-    private sealed class StandIn : IDisposable
+    internal sealed class StandIn : IDisposable
     {
         private readonly Process _p;
         private readonly BlockingCollection<string> _lines = new();
