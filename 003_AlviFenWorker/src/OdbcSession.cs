@@ -108,17 +108,17 @@ internal sealed class OdbcSession : IDisposable
     {
         string? sql = kind switch
         {
-            "tables" => "SELECT u.user_name, t.table_name FROM SYS.SYSTABLE t JOIN SYS.SYSUSERPERM u ON u.user_id = t.creator " +
+            "tables" => "SELECT u.user_name, t.table_name FROM SYS.SYSTABLE t JOIN SYS.SYSUSERPERMS u ON u.user_id = t.creator " +
                         $"WHERE t.table_type = 'BASE' AND {NotSystem} ORDER BY t.table_name",
-            "views" => "SELECT u.user_name, t.table_name FROM SYS.SYSTABLE t JOIN SYS.SYSUSERPERM u ON u.user_id = t.creator " +
+            "views" => "SELECT u.user_name, t.table_name FROM SYS.SYSTABLE t JOIN SYS.SYSUSERPERMS u ON u.user_id = t.creator " +
                        $"WHERE t.table_type = 'VIEW' AND {NotSystem} ORDER BY t.table_name",
-            "procedures" => "SELECT u.user_name, p.proc_name FROM SYS.SYSPROCEDURE p JOIN SYS.SYSUSERPERM u ON u.user_id = p.creator " +
+            "procedures" => "SELECT u.user_name, p.proc_name FROM SYS.SYSPROCEDURE p JOIN SYS.SYSUSERPERMS u ON u.user_id = p.creator " +
                             $"WHERE LOWER(p.proc_defn) NOT LIKE 'create function%' AND {NotSystem} ORDER BY p.proc_name",
-            "functions" => "SELECT u.user_name, p.proc_name FROM SYS.SYSPROCEDURE p JOIN SYS.SYSUSERPERM u ON u.user_id = p.creator " +
+            "functions" => "SELECT u.user_name, p.proc_name FROM SYS.SYSPROCEDURE p JOIN SYS.SYSUSERPERMS u ON u.user_id = p.creator " +
                            $"WHERE LOWER(p.proc_defn) LIKE 'create function%' AND {NotSystem} ORDER BY p.proc_name",
             // Triggers sem nome são as ações referenciais que o servidor cria para as FKs.
             "triggers" => "SELECT u.user_name, tr.trigger_name FROM SYS.SYSTRIGGER tr JOIN SYS.SYSTABLE t ON t.table_id = tr.table_id " +
-                          $"JOIN SYS.SYSUSERPERM u ON u.user_id = t.creator WHERE tr.trigger_name IS NOT NULL AND {NotSystem} ORDER BY tr.trigger_name",
+                          $"JOIN SYS.SYSUSERPERMS u ON u.user_id = t.creator WHERE tr.trigger_name IS NOT NULL AND {NotSystem} ORDER BY tr.trigger_name",
             _ => null
         };
         if (sql is null) return new IpcMessage { Kind = "object_list", Objects = new() };
@@ -138,7 +138,7 @@ internal sealed class OdbcSession : IDisposable
                       "(SELECT COUNT(*) FROM SYS.SYSFKCOL fk WHERE fk.foreign_table_id = c.table_id AND fk.foreign_column_id = c.column_id), " +
                       "(SELECT COUNT(*) FROM SYS.SYSIXCOL ix WHERE ix.table_id = c.table_id AND ix.column_id = c.column_id) " +
                       "FROM SYS.SYSCOLUMN c JOIN SYS.SYSTABLE t ON t.table_id = c.table_id " +
-                      "JOIN SYS.SYSUSERPERM u ON u.user_id = t.creator JOIN SYS.SYSDOMAIN d ON d.domain_id = c.domain_id " +
+                      "JOIN SYS.SYSUSERPERMS u ON u.user_id = t.creator JOIN SYS.SYSDOMAIN d ON d.domain_id = c.domain_id " +
                       "WHERE t.table_name = ?" + OwnerFilter(schema) + " ORDER BY c.column_id";
             var cols = Query(sql, table, schema).Select(r => new ColumnInfo
             {
@@ -161,12 +161,12 @@ internal sealed class OdbcSession : IDisposable
     {
         string? sql = kind switch
         {
-            "views" => "SELECT t.view_def FROM SYS.SYSTABLE t JOIN SYS.SYSUSERPERM u ON u.user_id = t.creator " +
+            "views" => "SELECT t.view_def FROM SYS.SYSTABLE t JOIN SYS.SYSUSERPERMS u ON u.user_id = t.creator " +
                        "WHERE t.table_type = 'VIEW' AND t.table_name = ?",
-            "procedures" or "functions" => "SELECT p.proc_defn FROM SYS.SYSPROCEDURE p JOIN SYS.SYSUSERPERM u ON u.user_id = p.creator " +
+            "procedures" or "functions" => "SELECT p.proc_defn FROM SYS.SYSPROCEDURE p JOIN SYS.SYSUSERPERMS u ON u.user_id = p.creator " +
                                            "WHERE p.proc_name = ?",
             "triggers" => "SELECT tr.trigger_defn FROM SYS.SYSTRIGGER tr JOIN SYS.SYSTABLE t ON t.table_id = tr.table_id " +
-                          "JOIN SYS.SYSUSERPERM u ON u.user_id = t.creator WHERE tr.trigger_name = ?",
+                          "JOIN SYS.SYSUSERPERMS u ON u.user_id = t.creator WHERE tr.trigger_name = ?",
             _ => null
         };
         if (sql is null) return new IpcMessage { Kind = "definition_result", Error = "DDL de tabela não disponível no SQL Anywhere." };

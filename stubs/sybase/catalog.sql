@@ -5,8 +5,8 @@
 DROP SCHEMA IF EXISTS sys CASCADE;
 CREATE SCHEMA sys;
 
--- Usuários (donos de objetos).
-CREATE VIEW sys.sysuserperm AS
+-- Usuários (donos de objetos). SYSUSERPERMS, não SYSUSERPERM: esta traz a senha e só o DBA a lê.
+CREATE VIEW sys.sysuserperms AS
 SELECT n.oid::int AS user_id, upper(n.nspname)::varchar(128) AS user_name
 FROM pg_namespace n
 WHERE n.nspname NOT LIKE 'pg\_%' AND n.nspname NOT IN ('information_schema', 'sys');
@@ -18,14 +18,14 @@ SELECT c.oid::int AS table_id, c.relname::varchar(128) AS table_name, c.relnames
        CASE WHEN c.relkind = 'v'
             THEN 'create view ' || upper(n.nspname) || '.' || c.relname || E' as\n' || pg_get_viewdef(c.oid, true) END AS view_def
 FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
-WHERE c.relkind IN ('r', 'p', 'v') AND n.oid::int IN (SELECT user_id FROM sys.sysuserperm);
+WHERE c.relkind IN ('r', 'p', 'v') AND n.oid::int IN (SELECT user_id FROM sys.sysuserperms);
 
 -- Tipos, com os nomes de domínio do SQL Anywhere.
 CREATE VIEW sys.sysdomain AS
 SELECT t.oid::int AS domain_id,
        (CASE t.typname WHEN 'int2' THEN 'smallint' WHEN 'int4' THEN 'integer' WHEN 'int8' THEN 'bigint'
             WHEN 'bpchar' THEN 'char' WHEN 'varchar' THEN 'varchar' WHEN 'text' THEN 'long varchar'
-            WHEN 'float4' THEN 'real' WHEN 'float8' THEN 'double' WHEN 'bool' THEN 'bit'
+            WHEN 'float4' THEN 'float' WHEN 'float8' THEN 'double' WHEN 'bool' THEN 'bit'
             WHEN 'bytea' THEN 'long binary' ELSE t.typname END)::varchar(128) AS domain_name
 FROM pg_type t;
 
@@ -75,7 +75,7 @@ SELECT p.oid::int AS proc_id, p.pronamespace::int AS creator, p.proname::varchar
        regexp_replace(pg_get_functiondef(p.oid), '^CREATE OR REPLACE ', 'CREATE ') AS proc_defn
 FROM pg_proc p
 WHERE p.prokind IN ('f', 'p') AND p.prorettype <> 'trigger'::regtype
-  AND p.pronamespace::int IN (SELECT user_id FROM sys.sysuserperm);
+  AND p.pronamespace::int IN (SELECT user_id FROM sys.sysuserperms);
 
 -- Triggers: trigger_defn com a declaração e o corpo.
 CREATE VIEW sys.systrigger AS
