@@ -151,6 +151,9 @@ public sealed class AppTests : IDisposable
         Assert.False(SqlAutoSemicolon.ShouldAppend("select count(*) from (select 1"));
         Assert.Equal("a;\n\nb ; c;\n\n(x;\ny) '--;\n' d;", SqlBlockSpacer.SpaceBlocks("a;\r\n\r\n\r\nb ; c;\n(x;\ny) '--;\n' d;"));
         Assert.Equal("linha 2: FROM Cliente c", SqlTextSearch.Find("select 1\nFROM Cliente c", "cliente", false).Single().ToString());
+        Assert.Equal("SELECT a,\n    b\nFROM t\nWHERE x = 'u;v'\n    AND y BETWEEN 1 AND 2",
+            SqlPrettyPrinter.Format("select a, b from t where x = 'u;v' and y between 1 and 2").Replace("\r", ""));
+        Assert.Equal("select 'aberta from t", SqlPrettyPrinter.Format("select 'aberta from t"));   // ilegível: fica como estava
     }
 
     [Fact]
