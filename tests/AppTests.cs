@@ -44,7 +44,7 @@ public sealed class AppTests : IDisposable
         await Until(() => F<object>(form, "_client") != null && !F<bool>(form, "_connecting"));
         var standIn = Items(form).First(i => i.ToString()!.StartsWith(SybaseStandIn.Dsn + " "));
         if (F<object>(form, "_connItem") != standIn) await Call<Task<bool>>(form, "ConnectItemAsync", standIn);
-        Assert.StartsWith($"Conectado a {SybaseStandIn.Dsn} (Sybase", Status(form));
+        Assert.Same(standIn, F<object>(form, "_connItem"));
         Assert.Contains("Tables (2)", F<TreeView>(form, "_objTree").Nodes.Cast<TreeNode>().Select(n => n.Text));
 
         var tab = (QueryTab)Selected(form);

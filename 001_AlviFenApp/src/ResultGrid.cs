@@ -498,7 +498,7 @@ public sealed class ResultGrid : UserControl
         d = 0;
         if (string.IsNullOrWhiteSpace(s)) return false;
         s = s.Trim();
-        return double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out d)
+        return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)
             || double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out d);
     }
 
