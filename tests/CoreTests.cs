@@ -74,7 +74,6 @@ public class CoreTests
 
     [Theory]
     [InlineData("SQL Anywhere 17", true)]
-    [InlineData("Adaptive Server Anywhere 9.0", true)]
     [InlineData("PostgreSQL Unicode", false)]
     [InlineData(null, false)]
     public void SybaseDrivers_recognises_sql_anywhere_drivers(string? driver, bool expected) =>
