@@ -159,7 +159,9 @@ public static class GridSqlBuilder
     private static string InConditions(IReadOnlyList<GridSelectedColumn> columns)
         => string.Join("\r\n  AND ", columns.Select(c =>
         {
-            string list = c.Name + " IN (" + string.Join(", ", c.Values.Where(v => v != null).Distinct().Select(v => Literal(v, c.Type))) + ")";
+            var values = c.Values.Where(v => v != null).Distinct().ToList();
+            if (values.Count == 0) return c.Name + " IS NULL";
+            string list = c.Name + " IN (" + string.Join(", ", values.Select(v => Literal(v, c.Type))) + ")";
             return c.Values.Contains(null) ? "(" + list + " OR " + c.Name + " IS NULL)" : list;
         }));
 

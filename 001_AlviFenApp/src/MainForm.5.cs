@@ -456,7 +456,7 @@ public sealed partial class MainForm : Form
         _ => "SQL",
     };
 
-    /// <summary>Contexto do assistente: conexão, nomes do catálogo, colunas das tabelas do editor e o SQL do editor.</summary>
+    /// <summary>Contexto do assistente: conexão, nomes do catálogo, tabelas com as suas colunas e o SQL do editor.</summary>
     private async Task<string> BuildAssistantContextAsync()
     {
         var sb = new StringBuilder();
