@@ -21,7 +21,7 @@ public static class AiAgents
         (AiKind.Antigravity, "Antigravity", "antigravity"),
     };
 
-    /// <summary>Os agentes cujo comando existe no PATH (ou nas pastas de instalação usuais por usuário).</summary>
+    /// <summary>Os agentes cujo comando existe no PATH.</summary>
     public static List<AiAgentInfo> Detect()
     {
         var list = new List<AiAgentInfo>();
@@ -33,11 +33,7 @@ public static class AiAgents
     private static string? FindCommand(string name)
     {
         bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var dirs = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).ToList();
-        dirs.Add(Path.Combine(home, ".local", "bin"));
-        dirs.Add(Path.Combine(home, ".claude", "local"));
-        if (windows) dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "npm"));
+        var dirs = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator);
         var exts = windows ? new[] { ".exe", ".cmd", ".bat" } : new[] { "" };
         foreach (var dir in dirs.Where(d => d.Trim().Length > 0))
             foreach (var ext in exts)

@@ -14,17 +14,4 @@ public static class AppShortcuts
         Keys.Control | Keys.Shift | Keys.G => AppShortcut.ListTriggers,
         _ => AppShortcut.None,
     };
-
-    /// <summary>Texto do atalho para mostrar em menus e na paleta de comandos ("" se não houver).</summary>
-    public static string Label(AppShortcut shortcut) => shortcut switch
-    {
-        AppShortcut.NewTab => "Ctrl+T",
-        AppShortcut.CommandPalette => "Ctrl+Shift+P",
-        AppShortcut.SumCurrentColumn => "F6",
-        AppShortcut.ListTables => "Ctrl+Shift+T",
-        AppShortcut.ListProcedures => "Ctrl+Shift+R",
-        AppShortcut.ListFunctions => "Ctrl+Shift+U",
-        AppShortcut.ListTriggers => "Ctrl+Shift+G",
-        _ => "",
-    };
 }

@@ -1,12 +1,11 @@
 namespace AlviFen.App;
 
-/// Histórico de execuções: lista filtrável; OK devolve o SQL escolhido.
+/// Histórico de execuções: lista; OK devolve o SQL escolhido.
 public sealed class HistoryForm : Form
 {
     public string? SelectedSql { get; private set; }
 
     private readonly IReadOnlyList<HistoryEntry> _entries;
-    private readonly TextBox _filter = new() { Dock = DockStyle.Fill };
     private readonly ListView _list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false };
     private readonly TextBox _preview = new() { Dock = DockStyle.Bottom, Height = 140, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font("Consolas", 9.5f) };
 
@@ -17,13 +16,6 @@ public sealed class HistoryForm : Form
         Width = 900; Height = 600;
         StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = false; ShowInTaskbar = false;
-
-        var top = new TableLayoutPanel { Dock = DockStyle.Top, Height = 38, ColumnCount = 2, Padding = new Padding(8, 6, 8, 0) };
-        top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 60));
-        top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        top.Controls.Add(new Label { Text = "Filtrar:", Anchor = AnchorStyles.Left, AutoSize = true }, 0, 0);
-        top.Controls.Add(_filter, 1, 0);
-        _filter.TextChanged += (_, _) => Fill();
 
         _list.Columns.Add("Quando", 130);
         _list.Columns.Add("Conexão", 120);
@@ -43,32 +35,23 @@ public sealed class HistoryForm : Form
 
         Controls.Add(_list);
         Controls.Add(_preview);
-        Controls.Add(top);
         Controls.Add(buttons);
         AcceptButton = ok; CancelButton = cancel;
 
         BackColor = t.Chrome; ForeColor = t.ChromeText;
-        foreach (Control c in new Control[] { _filter, _list })
-        {
-            c.BackColor = t.ListBack; c.ForeColor = t.ListText;
-        }
+        _list.BackColor = t.ListBack; _list.ForeColor = t.ListText;
         _preview.BackColor = t.EditorBack; _preview.ForeColor = t.EditorText;
         Fill();
     }
 
     private HistoryEntry? Current => _list.SelectedItems.Count == 0 ? null : _list.SelectedItems[0].Tag as HistoryEntry;
 
-    /// Mais recentes primeiro; o filtro procura no SQL, na conexão e na aba.
+    /// Mais recentes primeiro.
     private void Fill()
     {
-        var filter = _filter.Text.Trim();
         _list.BeginUpdate();
-        _list.Items.Clear();
         foreach (var e in _entries.Reverse())
         {
-            if (filter.Length > 0 && !e.Sql.Contains(filter, StringComparison.OrdinalIgnoreCase)
-                && !e.Connection.Contains(filter, StringComparison.OrdinalIgnoreCase)
-                && !e.Tab.Contains(filter, StringComparison.OrdinalIgnoreCase)) continue;
             var oneLine = string.Join(" ", e.Sql.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
             var item = new ListViewItem(Tz.Format(e.When)) { Tag = e };
             item.SubItems.Add(e.Connection);
@@ -80,6 +63,5 @@ public sealed class HistoryForm : Form
         }
         _list.EndUpdate();
         if (_list.Items.Count > 0) _list.Items[0].Selected = true;
-        else _preview.Text = "";
     }
 }

@@ -112,7 +112,7 @@ public sealed partial class MainForm : Form
         _menuStrip = new MenuStrip();
 
         var file = new ToolStripMenuItem("Arquivo");
-        AddMenuItem(file, "Nova aba", AppShortcuts.Label(AppShortcut.NewTab), () => AddQueryTab());
+        AddMenuItem(file, "Nova aba", "Ctrl+T", () => AddQueryTab());
         AddMenuItem(file, "Renomear aba...", "", RenameActiveTab);
         AddMenuItem(file, "Fechar aba", "Ctrl+W", CloseActiveTab);
         file.DropDownItems.Add(new ToolStripSeparator());
@@ -139,7 +139,7 @@ public sealed partial class MainForm : Form
         AddMenuItem(query, "Executar seleção / comando atual", "Ctrl+Enter", RunSelectionOrStatement);
         AddMenuItem(query, "Cancelar execução", "", CancelExecution);
         query.DropDownItems.Add(new ToolStripSeparator());
-        AddMenuItem(query, "Somar coluna da grade", AppShortcuts.Label(AppShortcut.SumCurrentColumn), () => Active?.SumCurrentGridColumn());
+        AddMenuItem(query, "Somar coluna da grade", "F6", () => Active?.SumCurrentGridColumn());
         AddMenuItem(query, "Localizar coluna da grade...", "Ctrl+Shift+F", () => Active?.OpenColumnFinder());
 
         var conn = new ToolStripMenuItem("Conexão");
@@ -157,11 +157,11 @@ public sealed partial class MainForm : Form
         AddMenuItem(tools, "Analisador de log (dbtran)...", "", OpenLogAnalyzer);
         AddMenuItem(tools, "Clientes (restaurar backup)...", "", OpenClientManager);
         tools.DropDownItems.Add(new ToolStripSeparator());
-        AddMenuItem(tools, "Paleta de comandos...", AppShortcuts.Label(AppShortcut.CommandPalette), () => OpenCommandPalette(""));
-        AddMenuItem(tools, "Tabelas...", AppShortcuts.Label(AppShortcut.ListTables), () => ShowObjectPicker("tables"));
-        AddMenuItem(tools, "Procedures...", AppShortcuts.Label(AppShortcut.ListProcedures), () => ShowObjectPicker("procedures"));
-        AddMenuItem(tools, "Functions...", AppShortcuts.Label(AppShortcut.ListFunctions), () => ShowObjectPicker("functions"));
-        AddMenuItem(tools, "Triggers...", AppShortcuts.Label(AppShortcut.ListTriggers), () => ShowObjectPicker("triggers"));
+        AddMenuItem(tools, "Paleta de comandos...", "Ctrl+Shift+P", () => OpenCommandPalette(""));
+        AddMenuItem(tools, "Tabelas...", "Ctrl+Shift+T", () => ShowObjectPicker("tables"));
+        AddMenuItem(tools, "Procedures...", "Ctrl+Shift+R", () => ShowObjectPicker("procedures"));
+        AddMenuItem(tools, "Functions...", "Ctrl+Shift+U", () => ShowObjectPicker("functions"));
+        AddMenuItem(tools, "Triggers...", "Ctrl+Shift+G", () => ShowObjectPicker("triggers"));
 
         _themeButton = new ToolStripMenuItem("Tema");
         foreach (var th in Theme.All)
@@ -336,24 +336,6 @@ public sealed partial class MainForm : Form
         menu.Items.Add("Salvar consulta...", null, (_, _) => SaveCurrentQuery());
         menu.Items.Add("Notebook Debug", null, (_, _) => CreateNotebookDebugFromActiveEditor());
         menu.Items.Add("Histórico de edição...", null, (_, _) => tab.ShowEditHistory());
-        menu.Items.Add(new ToolStripSeparator());
-        var cut = new ToolStripMenuItem("Recortar", null, (_, _) =>
-        {
-            Clipboard.SetText(tab.Editor.SelectedText);
-            tab.Editor.SelectedText = "";
-        }) { ShortcutKeyDisplayString = "Ctrl+X" };
-        var copy = new ToolStripMenuItem("Copiar", null, (_, _) => Clipboard.SetText(tab.Editor.SelectedText)) { ShortcutKeyDisplayString = "Ctrl+C" };
-        var paste = new ToolStripMenuItem("Colar", null, (_, _) =>
-        {
-            if (Clipboard.ContainsText()) tab.Editor.SelectedText = Clipboard.GetText();
-        }) { ShortcutKeyDisplayString = "Ctrl+V" };
-        menu.Items.AddRange(new ToolStripItem[] { cut, copy, paste });
-        menu.Opening += (_, _) =>
-        {
-            bool hasSel = !string.IsNullOrEmpty(tab.Editor.SelectedText);
-            cut.Enabled = hasSel;
-            copy.Enabled = hasSel;
-        };
         tab.Editor.ContextMenuStrip = menu;
     }
 
