@@ -142,6 +142,16 @@ public sealed class AppTests : IDisposable
     });
 
     [Fact]
+    public void Closing_the_selected_last_tab_leaves_the_neighbour_selected_and_shown() => OnUi(() => WithForm(true, form =>
+    {
+        var tabs = F<TabControl>(form, "_tabs");
+        Call<QueryTab>(form, "AddQueryTab", null, null, null, null, null, null, null).Editor.Select();   // o foco no editor da aba
+        Call<object>(form, "CloseTabAt", 1, false);
+        Assert.Equal((1, 0, true), (tabs.TabCount, tabs.SelectedIndex, tabs.SelectedTab.Visible));
+        return Task.CompletedTask;
+    }));
+
+    [Fact]
     public void Editor_helpers_pick_what_to_run_and_shape_the_text()
     {
         Assert.Equal("preview", SqlExecutionTarget.ForRunAll("tudo", " DBA.cliente ", () => "preview"));

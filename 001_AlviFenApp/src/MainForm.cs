@@ -208,9 +208,7 @@ public sealed partial class MainForm : Form
             MessageBox.Show(this, "Fechar a aba \"" + page.Text + "\"?", "Confirmar fechamento da aba",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
-        _tabs.TabPages.Remove(page);
-        page.Dispose();
-        RefreshAnalysisMarkers();
+        CloseTabSet([page]);
     }
 
     private void CloseTabsExcept(TabPage keep) => CloseTabSet(_tabs.TabPages.Cast<TabPage>().Where(t => !ReferenceEquals(t, keep)));
@@ -235,7 +233,11 @@ public sealed partial class MainForm : Form
 
     private void CloseTabSet(IEnumerable<TabPage> tabs)
     {
-        foreach (var p in tabs.ToList())
+        var closing = tabs.ToList();
+        // Mono: remover a aba selecionada quebra a seleção; antes, seleciona a vizinha mais próxima que fica (ou uma nova).
+        if (closing.Contains(_tabs.SelectedTab))
+            _tabs.SelectedTab = _tabs.TabPages.Cast<TabPage>().Except(closing).OrderBy(t => Math.Abs(_tabs.TabPages.IndexOf(t) - _tabs.SelectedIndex)).FirstOrDefault() ?? AddQueryTab();
+        foreach (var p in closing)
         {
             _tabs.TabPages.Remove(p);
             p.Dispose();
@@ -268,8 +270,10 @@ public sealed partial class MainForm : Form
     {
         if (from < 0 || to < 0 || from == to || from >= _tabs.TabPages.Count || to >= _tabs.TabPages.Count) return;
         var page = _tabs.TabPages[from];
+        var shown = _tabs.SelectedTab = _tabs.TabPages[to];   // Mono: a aba removida não pode ser a selecionada
         _tabs.TabPages.RemoveAt(from);
         _tabs.TabPages.Insert(to, page);
+        _tabs.SelectedTab = shown;   // Mono: o Insert não acompanha o índice selecionado
         _tabs.SelectedTab = page;
     }
 

@@ -46,6 +46,7 @@ public sealed class ResultGrid : UserControl
     private string _source = "";
     private bool _modifyEnabled;
     private bool _pushingCellValue;
+    private bool _columnMenuOnMouseDown;
     private bool _resizingFromBottom;
     private int _resizeStartY;
     private int _resizeStartHeight;
@@ -158,7 +159,12 @@ public sealed class ResultGrid : UserControl
         _grid.CellPainting += OnCellPainting;
         _grid.CellValueNeeded += OnCellValueNeeded;
         _grid.CellValuePushed += OnCellValuePushed;
-        _grid.ColumnHeaderMouseClick += (s, e) => { if (e.Button == MouseButtons.Left) OnHeaderClick(s, e); };
+        _grid.ColumnHeaderMouseClick += (s, e) =>
+        {
+            if (e.Button == MouseButtons.Left) OnHeaderClick(s, e);
+            else if (e.Button == MouseButtons.Right && !_columnMenuOnMouseDown) ShowColumnMenu(e.ColumnIndex);   // Mono: sem CellMouseDown no cabeçalho
+            _columnMenuOnMouseDown = false;
+        };
         _grid.CellMouseDown += OnCellMouseDown;
         _grid.CellDoubleClick += OnCellDoubleClick;
         _grid.KeyDown += OnGridKeyDown;
@@ -379,6 +385,7 @@ public sealed class ResultGrid : UserControl
         if (e.Button != MouseButtons.Right) return;
         if (e.RowIndex == -1 && e.ColumnIndex >= 0)
         {
+            _columnMenuOnMouseDown = true;
             ShowColumnMenu(e.ColumnIndex);
             return;
         }
