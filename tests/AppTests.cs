@@ -85,6 +85,9 @@ public sealed class AppTests : IDisposable
         var run = await Call<Task<DebugStepExecution>>(form, "ExecuteNotebookStepAsync", notebook, notebook.Document.Steps[0]);
         Assert.True(run.Success, run.ErrorMessage);
         Assert.Equal(("cliente", 2L, 1), (run.ResultSets.Single().Name, run.ResultSets[0].RowCount, grids.Count));
+
+        await KillSession(form);   // sessão derrubada no servidor: a execução seguinte reconecta e reexecuta
+        Assert.Equal("3", (await Call<Task<List<QueryOutcome>?>>(form, "RunSql", "SELECT COUNT(*) FROM cliente", tab, null, null))!.Single().Rows[0][0]);
     }));
 
     [Fact]
@@ -97,17 +100,21 @@ public sealed class AppTests : IDisposable
         OnUi(() => WithForm(false, async form =>
         {
             var tab = (QueryTab)Selected(form);
-            foreach (var (key, sql, expected) in new[] {
-                ("pg:alvifen_sybase", "SELECT nome FROM cliente WHERE cliente_id = 1; SELECT current_database()", "alvifen_sybase"),
-                ("mysql:alvifen_teste", "SELECT 'Ana Souza' AS nome; SELECT DATABASE()", "alvifen_teste") })
+            foreach (var (key, sql, expected, type) in new[] {
+                ("pg:alvifen_sybase", "SELECT nome FROM cliente WHERE cliente_id = 1; SELECT current_database()", "alvifen_sybase", "character varying(60)"),
+                ("mysql:alvifen_teste", "SELECT 'Ana Souza' AS nome; SELECT DATABASE()", "alvifen_teste", "VARCHAR(9)") })
             {
                 await Until(() => Items(form).Any(i => Key(i) == key));
                 F<ToolStripComboBox>(form, "_connCombo").SelectedItem = Items(form).First(i => Key(i) == key);
                 await Call<Task>(form, "ConnectSelectedAsync");
-                var results = await Call<Task<List<QueryOutcome>?>>(form, "RunSql", sql, tab, null, null);
-                Assert.True(results is { Count: 2 }, Status(form));
-                Assert.Equal(new[] { "Ana Souza", expected }, results!.Select(r => r.Rows[0][0]));
-                Assert.Equal((2, key), (F<List<ResultGrid>>(tab, "_grids").Count, tab.ConnKey));
+                for (var run = 0; run < 2; run++)   // a segunda com a sessão derrubada no servidor: reconecta e reexecuta
+                {
+                    if (run == 1) await KillSession(form);
+                    var results = await Call<Task<List<QueryOutcome>?>>(form, "RunSql", sql, tab, null, null);
+                    Assert.True(results is { Count: 2 }, Status(form));
+                    Assert.Equal(new[] { "Ana Souza", expected }, results!.Select(r => r.Rows[0][0]));
+                    Assert.Equal((2, key, type), (F<List<ResultGrid>>(tab, "_grids").Count, tab.ConnKey, results[0].Columns![0].DisplayType));
+                }
             }
         }));
     }
@@ -213,6 +220,15 @@ public sealed class AppTests : IDisposable
     {
         for (var sw = Stopwatch.StartNew(); !condition(); await Task.Delay(100))
             if (sw.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException();
+    }
+
+    /// <summary>Derruba no servidor a sessão da janela, por uma segunda sessão da mesma conexão.</summary>
+    private static async Task KillSession(MainForm form)
+    {
+        var mysql = Key(F<object>(form, "_connItem")).StartsWith("mysql:");
+        var id = (await F<IDbSession>(form, "_client").ExecuteAsync(mysql ? "SELECT CONNECTION_ID()" : "SELECT pg_backend_pid()", 1))[0].Rows[0][0];
+        await using var other = (await Call<Task<IDbSession?>>(form, "OpenSessionAsync", F<object>(form, "_connItem")))!;
+        await other.ExecuteAsync(mysql ? "KILL " + id : $"SELECT pg_terminate_backend({id}, 5000)", 1);
     }
 
     private static async Task Push(MainForm form, ResultGrid grid, string value, string status)

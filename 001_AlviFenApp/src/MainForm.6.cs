@@ -18,7 +18,7 @@ public sealed partial class MainForm : Form
         "Conexão com o worker perdida", "Worker encerrou", "connection is not open", "connection is broken",
         "connection was closed", "terminating connection", "server has gone away", "lost connection",
         "broken pipe", "connection reset", "communication link failure", "Connection must be Open",
-        "transport connection",
+        "transport connection", "Failed to read the result set",
     };
 
     // ----- conexão -----
@@ -258,7 +258,7 @@ public sealed partial class MainForm : Form
             menu.Items.Add(new ToolStripSeparator());
         }
         menu.Items.Add("Ver definição", null, (_, _) => _ = OpenObjectDefinitionAsync(tag));
-        if (tag.Kind == "procedures")
+        if (tag.Kind == "procedures" && _client?.Dialect == SqlDialect.Sybase)   // o SQL do notebook é do SQL Anywhere
             menu.Items.Add("Notebook Debug", null, (_, _) => _ = CreateNotebookDebugFromObjectAsync(tag));
         menu.Show(_objTree, location);
     }

@@ -83,7 +83,7 @@ internal sealed class OdbcSession : IDisposable
                 await send(new IpcMessage { Kind = "result_end", RowCount = count, Truncated = truncated, ElapsedMs = sw.ElapsedMilliseconds });
             } while (reader.NextResult());
         }
-        catch (OdbcException ex)
+        catch (Exception e) when ((e as OdbcException ?? e.InnerException) is OdbcException ex)   // Mono embrulha o OdbcException
         {
             await send(new IpcMessage { Kind = "exec_error", Error = Message(ex), SqlState = SqlState(ex), ElapsedMs = sw.ElapsedMilliseconds });
         }

@@ -189,6 +189,7 @@ public class AutocompleteMenu : Control
     private void OnTbKeyDown(object? sender, KeyEventArgs e)
     {
         if (!Visible) return;
+        if (e.Handled) { Close(); return; }   // outra lista do editor já tratou a tecla: uma tecla, uma lista
         switch (e.KeyCode)
         {
             case Keys.Up: SelectItem(_selected - 1); break;

@@ -20,6 +20,7 @@ public sealed class ColumnInfo
         {
             var type = TypeName ?? "";
             var t = type.ToLowerInvariant();
+            if (t.Contains("(")) return type;   // o tipo já traz o tamanho: character varying(40)
             if (t.Contains("char") || t.Contains("binary"))
                 return Size > 0 ? $"{type}({Size})" : type;
             if (t is "numeric" or "decimal")
