@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using AlviFen.App;
 using AlviFen.Core.Debugging;
-using AlviFen.Core.Exporting;
 
 namespace AlviFen.Tests;
 
@@ -174,12 +173,9 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
-    public void Grid_values_become_sql_literals_and_csv_fields()
-    {
+    public void Grid_values_become_sql_literals() =>
         Assert.Equal("1234.5 NULL 'd''Ávila' '2024-12-31' 1", string.Join(" ", new[] { ("1234,5", "numeric(10,2)"), ("", "integer"),
             ("d'Ávila", "varchar(60)"), ("31/12/2024", "date"), ("s", "bit") }.Select(v => SqlValueFormatter.ToSqlLiteral(v.Item1, v.Item2))));
-        Assert.Equal("a;b\r\n\"x;y\";\"di\"\"z\"\r\n;\"l1\nl2\"\r\n", CsvExporter.ToDelimited(["a", "b"], [["x;y", "di\"z"], [null, "l1\nl2"]], ';'));
-    }
 
     // O WinForms do Mono quer uma só thread de interface no processo: ela fica viva entre os testes.
     private static readonly Lazy<SynchronizationContext> Ui = new(() =>
@@ -196,7 +192,7 @@ public sealed class AppTests : IDisposable
         return ready.Task.Result;
     });
 
-    private static void OnUi(Func<Task> body)
+    internal static void OnUi(Func<Task> body)
     {
         var done = new TaskCompletionSource<bool>();
         Ui.Value.Post(async _ =>

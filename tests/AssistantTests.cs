@@ -1,4 +1,5 @@
-using System.Text.RegularExpressions;
+using System.Reflection;
+using System.Windows.Forms;
 using AlviFen.App;
 
 namespace AlviFen.Tests;
@@ -25,31 +26,32 @@ public class AssistantTests
         return AiAgents.Detect();
     }
 
-    private static string Sql(string answer) => Regex.Match(answer, @"```sql\s*(.*?)```", RegexOptions.Singleline).Groups[1].Value;
-
     [Fact]
-    public async Task Answer_with_a_missing_column_is_caught_and_corrected_then_cancel_and_failure()
+    public void Panel_catches_a_missing_column_in_the_answer_and_shows_the_correction_then_cancel_and_failure() => AppTests.OnUi(async () =>
     {
         var agents = DetectStandIn();
+        // Como a janela principal junta o painel: agentes detectados, contexto do banco e o validador contra o schema.
+        var panel = new AssistantPanel(agents, () => "PostgreSQL",
+            () => Task.FromResult("Conexão: alvifen (PostgreSQL)\nTabelas e views: cliente, pedido\nColunas de cliente: cliente_id, nome, cidade\nColunas de pedido: pedido_id, cliente_id, valor\n"),
+            () => Schema.Keys.ToList(), () => Schema.Keys.ToList(), t => Schema[t], _ => { }, Validator.ValidateAsync, _ => { }, Theme.Dark);
+        F<Control>(panel, "_input").Text = "mostre as colunas valor e desconto de pedido";
+        await (Task)typeof(AssistantPanel).GetMethod("SendAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, null)!;
+
+        var chat = F<RichTextBox>(panel, "_chat").Text;
+        Assert.Contains("• A coluna \"desconto\" não existe na tabela \"pedido\"", chat);
+        Assert.Contains("✔ Corrigido", chat);
+        var answer = F<string>(panel, "_lastAnswer");
+        Assert.True(chat.TrimEnd().EndsWith(answer.TrimEnd()) && answer.Contains("```sql\nSELECT p.valor\nFROM pedido p;"), answer);
+
         var codex = agents.Single(a => a.Kind == AiKind.Codex);
-        var claude = agents.Single(a => a.Kind == AiKind.Claude);
-        const string ctx = "=== CONTEXTO (banco + editor) ===\nTabelas e views: cliente, pedido\nColunas de pedido: pedido_id, cliente_id, valor\n";
-
-        var answer = await AiAgents.AskAsync(codex, ctx + "\nUSUÁRIO:\nmostre as colunas valor e desconto de pedido\n\nASSISTENTE (responda agora):\n", default);
-        var check = await Validator.ValidateAsync(Sql(answer));
-        Assert.StartsWith("A coluna \"desconto\" não existe na tabela \"pedido\"", Assert.Single(check.Problems));
-
-        var fixPrompt = "PROBLEMAS DETECTADOS (corrija todos):\n- " + check.Problems[0] + "\n\n" + ctx + "\nSUA RESPOSTA ANTERIOR (a corrigir):\n" + answer + "\n\nReescreva a resposta corrigida agora:\n";
-        var fixedSql = Sql(await AiAgents.AskAsync(claude, fixPrompt, default));
-        Assert.True((await Validator.ValidateAsync(fixedSql)).Ok, fixedSql);
-        Assert.Contains("p.valor", fixedSql);
-
         using var cancelled = new CancellationTokenSource();
         cancelled.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => AiAgents.AskAsync(claude, ctx, cancelled.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => AiAgents.AskAsync(codex, "=== CONTEXTO", cancelled.Token));
         var wrongArgs = new AiAgentInfo("Codex", AiKind.Claude, codex.Command); // "codex -p": o CLI sai com erro
-        Assert.Contains("código 2", (await Assert.ThrowsAsync<InvalidOperationException>(() => AiAgents.AskAsync(wrongArgs, ctx, default))).Message);
-    }
+        Assert.Contains("código 2", (await Assert.ThrowsAsync<InvalidOperationException>(() => AiAgents.AskAsync(wrongArgs, "=== CONTEXTO", default))).Message);
+    });
+
+    private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
     [Fact]
     public async Task Validator_flags_unknown_tables_but_not_temp_tables_ctes_literals_or_unqualified_names()

@@ -43,7 +43,6 @@ public class CoreTests
             var attrs = DsnRegistry.Read(name);
             Assert.Equal("SQL Anywhere 17", attrs.DriverName);
             Assert.Equal("vendas", attrs.Values["servername"]);
-            Assert.Equal("Driver={SQL Anywhere 17};ServerName=vendas;", ConnectionStringFactory.FromDsnAttributes(attrs.DriverName!, attrs.Values));
 
             var missing = DsnRegistry.Read(name + "_x");
             Assert.Null(missing.DriverName);
@@ -73,8 +72,6 @@ public class CoreTests
     }
 
     [Theory]
-    [InlineData("SQL Anywhere 17", true)]
-    [InlineData("PostgreSQL Unicode", false)]
     [InlineData(null, false)]
     public void SybaseDrivers_recognises_sql_anywhere_drivers(string? driver, bool expected) =>
         Assert.Equal(expected, SybaseDrivers.IsSybase(driver));

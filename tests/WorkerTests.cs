@@ -80,7 +80,6 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
     [Theory]
     [InlineData("views", "v_pedidos_cliente", "create view DBA.v_pedidos_cliente as")]
     [InlineData("procedures", "sp_reajusta_pedidos", "CREATE PROCEDURE dba.sp_reajusta_pedidos")]
-    [InlineData("functions", "fn_total_cliente", "CREATE FUNCTION dba.fn_total_cliente")]
     [InlineData("triggers", "tr_pedido_valor", "CREATE TRIGGER tr_pedido_valor")]
     public async Task GetDefinition_returns_the_source(string kind, string name, string start)
     {

@@ -163,7 +163,7 @@ public sealed partial class MainForm : Form
         sql = RepairSqlEncodingBeforeExecution(tab, sql);
 
         await EnsureTabConnectionAsync(tab);
-        if (_client == null) { SetStatus("Sem conexão para executar.", error: true); return null; }
+        if (_client == null) { SetStatus("Sem conexão para executar.", isError: true); return null; }
 
         tab.SnapshotEditor();
         SetBusy(true);
@@ -213,7 +213,7 @@ public sealed partial class MainForm : Form
             if (firstError is not null)
             {
                 string parens = string.IsNullOrEmpty(firstError.SqlState) ? "" : $"[{firstError.SqlState}] ";
-                SetStatus($"Erro: {parens}{firstError.Error}", error: true);
+                SetStatus($"Erro: {parens}{firstError.Error}", isError: true);
             }
             else if (gridCount > 1)
             {
@@ -239,7 +239,7 @@ public sealed partial class MainForm : Form
             _server.ReportAuditAsync(BuildAuditDto(sql, results));
             return results;
         }
-        catch (Exception ex) { SetStatus("Erro: " + ex.Message, error: true); return null; }
+        catch (Exception ex) { SetStatus("Erro: " + ex.Message, isError: true); return null; }
         finally { SetBusy(false); }
     }
 
@@ -401,7 +401,7 @@ public sealed partial class MainForm : Form
         if (string.IsNullOrWhiteSpace(name)) return;
         _saved.Add(name.Trim(), sql, Active.SummedColumns, Active.ColumnOrder);
         RefreshSavedList();
-        SetStatus($"Consulta '{name.Trim()}' salva.", error: false);
+        SetStatus($"Consulta '{name.Trim()}' salva.", isError: false);
     }
 
     private void OpenSelectedSavedQuery()
@@ -510,10 +510,10 @@ public sealed partial class MainForm : Form
     private async Task<bool> EnsureLoggedInAsync()
     {
         if (_server.IsLoggedIn || SecureStore.Load() != null) return true;
-        SetStatus("Entre na sua conta para usar o AlviFen.", error: true);
+        SetStatus("Entre na sua conta para usar o AlviFen.", isError: true);
         await ToggleLoginAsync();
         if (_server.IsLoggedIn || SecureStore.Load() != null) return true;
-        SetStatus("É necessário entrar na conta para usar o sistema.", error: true);
+        SetStatus("É necessário entrar na conta para usar o sistema.", isError: true);
         return false;
     }
 

@@ -473,10 +473,10 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private void SetStatus(string text, bool error = false)
+    private void SetStatus(string text, bool isError = false)
     {
         _statusLabel.Text = text;
-        _statusLabel.ForeColor = error
+        _statusLabel.ForeColor = isError
             ? (_theme.IsDark ? Color.FromArgb(255, 145, 125) : Color.Firebrick)
             : _theme.StatusText;
     }

@@ -351,13 +351,11 @@ public sealed partial class MainForm : Form
         if (!ReferenceEquals(before, _client)) tab.ParametersSeeded = false;   // sessão nova: o seed não existe nela
 
         string sql;
-        string? notes = null;
         if (NotebookStepSql.IsLocalVariableDeclare(step.SqlText))
         {
             // a variável já foi criada pelo seed (create variable); só o valor inicial, se houver, é aplicado
             var init = Regex.Match(step.SqlText, @"(?is)^\s*declare\s+(?<name>@?\w+)\s+.+?(?:=|\bdefault\b)\s*(?<value>.+?)\s*;?\s*$");
             sql = init.Success ? $"set {init.Groups["name"].Value} = {init.Groups["value"].Value};" : "";
-            notes = "Variável local criada pelo seed dos parâmetros.";
         }
         else
             sql = step.Kind switch
@@ -385,7 +383,7 @@ public sealed partial class MainForm : Form
                         var message = "Seed dos parâmetros falhou: " + seedError.Error;
                         SetStatus("Notebook: " + message, true);
                         return new DebugStepExecution(step.StepId, true, false, message, sw.Elapsed, null, [],
-                            [new DebugAlert("erro", message, seedError.SqlState)], seed, null);
+                            [new DebugAlert("erro", message, seedError.SqlState)], null, null);
                     }
                 }
                 tab.ParametersSeeded = true;
@@ -411,7 +409,7 @@ public sealed partial class MainForm : Form
             ? $"Notebook: etapa {step.StepId:00} OK em {sw.ElapsedMilliseconds} ms."
             : $"Notebook: etapa {step.StepId:00} — Erro: {error.Error}", error is not null);
         return new DebugStepExecution(step.StepId, true, error is null, error?.Error, sw.Elapsed,
-            nonQuery.Count > 0 ? nonQuery.Sum(r => (long)r.AffectedRows) : null, sets, alerts, sql, notes);
+            nonQuery.Count > 0 ? nonQuery.Sum(r => (long)r.AffectedRows) : null, sets, alerts, null, null);
 
         DebugStepExecution NotExecuted(string message)
         {

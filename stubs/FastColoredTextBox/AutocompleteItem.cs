@@ -12,7 +12,7 @@ public enum CompareResult
 /// <summary>Item da lista de autocompletar; ao ser escolhido, seu texto substitui o fragmento.</summary>
 public class AutocompleteItem
 {
-    public string Text { get; set; }
+    public string Text { get; }
     public string? ToolTipTitle { get; set; }
     public string? ToolTipText { get; set; }
 

@@ -44,15 +44,6 @@ public sealed class Range
         }
     }
 
-    public string Text
-    {
-        get
-        {
-            var (a, b) = Ordered();
-            return _tb.GetText(a, b);
-        }
-    }
-
     private (Place, Place) Ordered()
     {
         var a = _tb.ClampPlace(Start);

@@ -6,8 +6,6 @@ namespace AlviFen.Core.Ipc;
 /// </summary>
 public sealed class IpcMessage
 {
-    public const string KindHello = IpcKind.Hello;
-    public const string KindHelloOk = IpcKind.HelloOk;
     public const string KindObjectList = IpcKind.ObjectList;
     public const string KindColumnList = IpcKind.ColumnList;
     public const string KindDefinitionResult = IpcKind.DefinitionResult;
