@@ -148,13 +148,13 @@ public sealed class AppTests : IDisposable
     });
 
     [Fact]
-    public void Closing_the_selected_last_tab_leaves_the_neighbour_selected_and_shown() => OnUi(() => WithForm(true, form =>
+    public void Closing_the_selected_last_tab_leaves_the_neighbour_selected_and_shown() => OnUi(() => WithForm(true, async form =>
     {
+        await Until(() => F<object>(form, "_client") != null && !F<bool>(form, "_connecting"));
         var tabs = F<TabControl>(form, "_tabs");
         Call<QueryTab>(form, "AddQueryTab", null, null, null, null, null, null, null).Editor.Select();   // o foco no editor da aba
         Call<object>(form, "CloseTabAt", 1, false);
         Assert.Equal((1, 0, true), (tabs.TabCount, tabs.SelectedIndex, tabs.SelectedTab.Visible));
-        return Task.CompletedTask;
     }));
 
     [Fact]
