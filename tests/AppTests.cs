@@ -246,7 +246,7 @@ public sealed class AppTests : IDisposable
     private static IEnumerable<object> Items(MainForm form) => F<ToolStripComboBox>(form, "_connCombo").Items.Cast<object>();
     private static string Key(object item) => (string)item.GetType().GetProperty("Key")!.GetValue(item)!;
     private static string Status(MainForm form) => F<ToolStripStatusLabel>(form, "_statusLabel").Text;
-    private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
-    private static T Call<T>(object o, string name, params object?[] args) =>
+    internal static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+    internal static T Call<T>(object o, string name, params object?[] args) =>
         (T)o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args)!;
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Windows.Forms;
 using AlviFen.App;
 
@@ -34,13 +33,13 @@ public class AssistantTests
         var panel = new AssistantPanel(agents, () => "PostgreSQL",
             () => Task.FromResult("Conexão: alvifen (PostgreSQL)\nTabelas e views: cliente, pedido\nColunas de cliente: cliente_id, nome, cidade\nColunas de pedido: pedido_id, cliente_id, valor\n"),
             () => Schema.Keys.ToList(), () => Schema.Keys.ToList(), t => Schema[t], _ => { }, Validator.ValidateAsync, _ => { }, Theme.Dark);
-        F<Control>(panel, "_input").Text = "mostre as colunas valor e desconto de pedido";
-        await (Task)typeof(AssistantPanel).GetMethod("SendAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, null)!;
+        AppTests.F<Control>(panel, "_input").Text = "mostre as colunas valor e desconto de pedido";
+        await AppTests.Call<Task>(panel, "SendAsync");
 
-        var chat = F<RichTextBox>(panel, "_chat").Text;
+        var chat = AppTests.F<RichTextBox>(panel, "_chat").Text;
         Assert.Contains("• A coluna \"desconto\" não existe na tabela \"pedido\"", chat);
         Assert.Contains("✔ Corrigido", chat);
-        var answer = F<string>(panel, "_lastAnswer");
+        var answer = AppTests.F<string>(panel, "_lastAnswer");
         Assert.True(chat.TrimEnd().EndsWith(answer.TrimEnd()) && answer.Contains("```sql\nSELECT p.valor\nFROM pedido p;"), answer);
 
         var codex = agents.Single(a => a.Kind == AiKind.Codex);
@@ -50,8 +49,6 @@ public class AssistantTests
         var wrongArgs = new AiAgentInfo("Codex", AiKind.Claude, codex.Command); // "codex -p": o CLI sai com erro
         Assert.Contains("código 2", (await Assert.ThrowsAsync<InvalidOperationException>(() => AiAgents.AskAsync(wrongArgs, "=== CONTEXTO", default))).Message);
     });
-
-    private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
     [Fact]
     public async Task Validator_flags_unknown_tables_but_not_temp_tables_ctes_literals_or_unqualified_names()
