@@ -33,6 +33,7 @@ public class DebuggingTests
         var insert = doc.Steps[2];
         Assert.Equal(("#pedidos", "pedido"), (insert.WriteObjects.Single(), insert.ReadObjects.Single()));
         Assert.Equal(new[] { "DBA.sp_log" }, doc.Steps[7].CalledProcedures);
+        Assert.Equal(new[] { "begin transaction", "commit" }, SqlProcedureTokenizer.SplitStatements("begin transaction; commit;").Select(s => s.Text));
     }
 
     [Fact]
@@ -40,6 +41,8 @@ public class DebuggingTests
     {
         Assert.Equal("begin drop table #t exception when others then end;\ncreate local temporary table #t (id integer) on commit preserve rows;",
             NotebookStepSql.ForDeclareTempTable("declare local temporary table #t (id integer);"));
+        Assert.StartsWith("begin drop table #t exception when others then end;\ncreate local temporary table #t",
+            NotebookStepSql.ForDeclareTempTable("create local temporary table #t (id integer);"));
         Assert.Equal("select if @x > 0 then 'SIM — ramo executado' else 'NÃO — ramo ignorado' endif as Avaliacao;",
             NotebookStepSql.ForIfCondition("if @x > 0 then"));
         Assert.Equal("begin drop variable @c exception when others then end;\ncreate variable @c integer;\nset @c = 7;\n",

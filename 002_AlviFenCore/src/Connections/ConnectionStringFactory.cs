@@ -53,7 +53,8 @@ public static class ConnectionStringFactory
         foreach (var (key, value) in attributes)
         {
             if (key.Equals("Driver", StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(value)) continue;
-            sb.Append(key).Append('=').Append(value).Append(';');
+            // Valor com ; { ou } vai entre chaves (e } dobrada), senão partiria a connection string.
+            sb.Append(key).Append('=').Append(value.IndexOfAny([';', '{', '}']) >= 0 ? "{" + value.Replace("}", "}}") + "}" : value).Append(';');
         }
         return sb.ToString();
     }

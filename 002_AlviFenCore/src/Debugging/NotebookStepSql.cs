@@ -85,7 +85,7 @@ public static class NotebookStepSql
 
     private static string? ExtractTempTableName(string sql)
     {
-        var m = Regex.Match(sql, @"(?is)\bdeclare\s+local\s+temporary\s+table\s+(?<name>[#""\w]+)");
+        var m = Regex.Match(sql, @"(?is)\b(?:declare|create)\s+local\s+temporary\s+table\s+(?<name>[#""\w]+)");
         return m.Success ? m.Groups["name"].Value.Trim('"') : null;
     }
 

@@ -181,7 +181,8 @@ public static class SqlProcedureStepParser
             var kind = target.StartsWith("#", StringComparison.Ordinal)
                 ? DebugStepKind.SelectIntoTemp
                 : DebugStepKind.SelectIntoVariable;
-            yield return CreateStep(stepId, statement, kind, TitleForSelectInto(target), sql, target);
+            yield return CreateStep(stepId, statement, kind, TitleForSelectInto(target), sql, target,
+                kind == DebugStepKind.SelectIntoVariable ? [target] : null);
             yield break;
         }
 

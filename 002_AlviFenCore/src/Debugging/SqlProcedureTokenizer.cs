@@ -52,6 +52,7 @@ public static class SqlProcedureTokenizer
                 {
                     inBlockComment = false;
                     i++;
+                    AppendWhitespace(buffer, ref startLine, line, ' ');   // o comentário separa os tokens vizinhos
                 }
                 continue;
             }
@@ -171,7 +172,7 @@ public static class SqlProcedureTokenizer
     private static string StripControlWrappers(string text)
     {
         var trimmed = text.Trim();
-        if (trimmed.StartsWith("begin", StringComparison.OrdinalIgnoreCase))
+        if (Regex.IsMatch(trimmed, @"(?i)^begin\b(?!\s+tran)"))   // bloco BEGIN, não BEGIN TRAN[SACTION] nem um nome começado por "begin"
         {
             var afterBegin = trimmed[5..].TrimStart();
             if (!string.IsNullOrWhiteSpace(afterBegin))
