@@ -105,7 +105,7 @@ internal static class WorkerHost
         }
         finally
         {
-            writeLock.Dispose();
+            if (executeTask.IsCompleted) writeLock.Dispose();   // uma execução ainda no ar continua enviando por ele
         }
 
         Task Send(IpcMessage message) => Locked(() => FrameProtocol.WriteAsync(pipe, message, ct));
