@@ -77,6 +77,18 @@ public sealed class AppTests : IDisposable
         await Push(form, grid, "Caicó", "Modify cancelado: o UPDATE afetou 0 registro(s)");
         Assert.Equal(("Natal", "Mossoró"), (await Cidade(), F<List<string[]>>(grid, "_rows")[1][2]));
 
+        // Preencher join (Ctrl+J): as chaves comuns entram no cursor; se o texto muda enquanto elas chegam, nada entra.
+        tab.Editor.Text = "select * from cliente c join pedido p where ";
+        tab.Editor.SelectionStart = tab.Editor.Text.Length;
+        await Call<Task>(form, "TryFillJoinAsync", false);
+        Assert.EndsWith("where c.cliente_id = p.cliente_id", tab.Editor.Text);
+        tab.Editor.Text = "select * from cliente c join pedido p where ";
+        tab.Editor.SelectionStart = tab.Editor.Text.Length;
+        var fill = Call<Task>(form, "TryFillJoinAsync", false);
+        tab.Editor.Text += "x";   // o usuário continua digitando
+        await fill;
+        Assert.Equal("select * from cliente c join pedido p where x", tab.Editor.Text);
+
         // Notebook Debug: a etapa roda na conexão da aba de origem e liga a grade nela.
         tab.Editor.Text = "create procedure DBA.sp_teste()\r\nbegin\r\n  select cliente_id, nome from cliente where cliente_id < 3;\r\nend";
         Call<object>(form, "CreateNotebookDebugFromActiveEditor");
@@ -156,6 +168,27 @@ public sealed class AppTests : IDisposable
         Call<object>(form, "CloseTabAt", 1, false);
         Assert.Equal((1, 0, true), (tabs.TabCount, tabs.SelectedIndex, tabs.SelectedTab.Visible));
     }));
+
+    [Fact]
+    public void Result_grids_report_a_column_move_stay_collapsed_and_are_released_by_the_next_run() => OnUi(() =>
+    {
+        using var form = new MainForm();
+        var tab = (QueryTab)Selected(form);
+        QueryOutcome Rows(string col) => new() { Kind = QueryOutcome.ResultKind.Rows, Rows = [["1", "2"]], RowCount = 1,
+            Columns = [new() { Name = col }, new() { Name = "b" }] };
+        tab.BindResults([Rows("a"), Rows("c"), Rows("d")]);
+        var grids = F<List<ResultGrid>>(tab, "_grids").ToList();
+        var layoutChanges = 0;
+        tab.AnalysisLayoutChanged += () => layoutChanges++;
+        F<DataGridView>(grids[0], "_grid").Columns[0].DisplayIndex = 1;   // coluna arrastada, sem ordem salva antes
+        Assert.Equal(1, layoutChanges);
+        F<ListBox>(tab, "_resultNav").SelectedIndex = 0;
+        grids[0].SetCollapsed(true);                                       // recolhe o resultado selecionado na lista
+        Assert.True(grids[0].IsCollapsed);
+        tab.BindResults([Rows("e")]);
+        Assert.All(grids, g => Assert.True(g.IsDisposed));
+        return Task.CompletedTask;
+    });
 
     [Fact]
     public void Editor_helpers_pick_what_to_run_and_shape_the_text()

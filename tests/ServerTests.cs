@@ -54,6 +54,12 @@ public sealed class ServerTests : IDisposable
         Assert.Contains("\"rows\":3", line);
         Assert.Contains("\"error\":\"falhou\"", line);
         Assert.Equal(0, client.PendingCount);
+
+        server.Dispose();
+        Start();   // sem --data: o token não vale mais e o servidor responde 401
+        await client.ReportAuditAsync(Event("INSERT", 1, null));
+        await client.FlushAsync();
+        Assert.Equal(1, client.PendingCount);
     }
 
     [Fact]

@@ -46,6 +46,14 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
     }
 
     [Fact]
+    public async Task Cancelling_a_running_batch_leaves_the_pipe_to_the_next_request()
+    {
+        using var cts = new CancellationTokenSource(500);
+        await _w.ExecuteAsync("SELECT pg_sleep(3); SELECT 7 AS n", 0, cts.Token);
+        Assert.Equal("1", (await _w.ExecuteAsync("SELECT 1", 0)).Single().Rows[0][0]);
+    }
+
+    [Fact]
     public async Task Execute_truncates_past_max_rows()
     {
         var result = (await _w.ExecuteAsync("SELECT * FROM pedido ORDER BY pedido_id", 2)).Single();
@@ -94,6 +102,24 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
         var reply = await _w.GetJoinKeysAsync("cliente", "pedido");
         Assert.Equal("join_keys_result", reply.Kind);
         Assert.Equal(new[] { new[] { "cliente_id", "cliente_id" } }, reply.Rows);
+    }
+
+    [Fact]
+    public async Task A_worker_that_never_connects_times_out_with_its_stderr()
+    {
+        var exe = Path.Combine(AppContext.BaseDirectory, "workers", "x86", "Worker32.exe");   // o primeiro lugar que o WorkerLocator olha
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        var cr = System.CodeDom.Compiler.CodeDomProvider.CreateProvider("CSharp").CompileAssemblyFromSource(
+            new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll" }, exe) { GenerateExecutable = true },
+            "class P { static void Main() { System.Console.Error.Write(\"travado\"); System.Threading.Thread.Sleep(-1); } }");
+        Assert.Empty(cr.Errors);
+        try
+        {
+            var start = WorkerClient.StartAsync(OdbcPlatform.X86);
+            Assert.Same(start, await Task.WhenAny(start, Task.Delay(TimeSpan.FromSeconds(40))));
+            Assert.Contains("travado", (await Assert.ThrowsAsync<TimeoutException>(() => start)).Message);
+        }
+        finally { Directory.Delete(Path.Combine(AppContext.BaseDirectory, "workers"), true); }
     }
 
     [Fact]

@@ -182,7 +182,7 @@ public sealed partial class MainForm : Form
                     _connCombo.Items.Add(new ConnItem { MySqlDatabase = db });
             SetStatus($"{_connCombo.Items.Count} conexão(ões). Selecione uma.", false);
         }
-        catch { /* MySQL inacessível — sem bancos MySQL na lista */ }
+        catch (Exception ex) { SetStatus("MySQL inacessível: " + ex.Message, true); }   // sem bancos MySQL na lista
     }
 
     private async Task LoadPostgresDatabasesAsync()

@@ -120,6 +120,7 @@ public sealed partial class MainForm : Form
         string a = ti[0].Table, a2 = ti[0].Alias, b = ti[1].Table, b2 = ti[1].Alias;
 
         var lines = (await _client.GetJoinKeysAsync(a, b)).Rows;
+        if (tb.Text != text) return;   // o texto mudou enquanto as chaves chegavam: o cursor guardado não vale mais
         if (lines == null || lines.Count == 0)
         {
             if (!auto) SetStatus($"Não achei chaves comuns entre {a} e {b}.", false);

@@ -111,7 +111,7 @@ public sealed partial class MainForm : Form
             CheckForUpdateAsync();   // fire-and-forget; não atrasa a UI
             StartServerSessionAsync();
         };
-        FormClosing += async (_, _) => { SaveLayout(); await DisconnectAsync(); foreach (var t in _sshTunnels.Values) t.Dispose(); _sshTunnels.Clear(); };
+        FormClosing += async (_, _) => { SaveLayout(); foreach (var t in _sshTunnels.Values) t.Dispose(); _sshTunnels.Clear(); await DisconnectAsync(); };   // túneis antes do await: depois dele o laço de mensagens pode já ter acabado
 
         _theme = Theme.ByName(_settings.Theme);
         BuildLayout();

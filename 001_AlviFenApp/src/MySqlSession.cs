@@ -49,7 +49,8 @@ public sealed class MySqlSession : IDbSession, IAsyncDisposable
     public static async Task<MySqlSession> OpenAsync(string host, int port, string user, string password, string database, CancellationToken ct = default)
     {
         var conn = new MySqlConnection(ConnString(host, port, user, password, database));
-        await conn.OpenAsync(ct);
+        try { await conn.OpenAsync(ct); }
+        catch { conn.Dispose(); throw; }
         return new MySqlSession(conn, database);
     }
 

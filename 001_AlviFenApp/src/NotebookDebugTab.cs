@@ -145,6 +145,7 @@ public sealed class NotebookDebugTab : TabPage
 
     public void ApplyTheme(Theme theme)
     {
+        var old = _theme;
         _theme = theme;
         BackColor = theme.EditorBack;
         ForeColor = theme.EditorText;
@@ -154,6 +155,11 @@ public sealed class NotebookDebugTab : TabPage
         _split.BackColor = theme.Border;
         _timeline.BackColor = theme.ListBack;
         _timeline.ForeColor = theme.ListText;
+        foreach (ListViewItem item in _timeline.Items)   // as linhas já listadas têm cor própria (a do status fica)
+        {
+            item.BackColor = theme.ListBack;
+            if (item.ForeColor == old.ListText) item.ForeColor = theme.ListText;
+        }
         _details.BackColor = theme.EditorBack;
         _details.ForeColor = theme.EditorText;
         foreach (ToolStripItem it in _toolbar.Items)
@@ -392,7 +398,7 @@ public sealed class NotebookDebugTab : TabPage
             return "null";
         }
 
-        if (raw.StartsWith("'", StringComparison.Ordinal))
+        if (raw.Length > 1 && raw.StartsWith("'", StringComparison.Ordinal) && raw.EndsWith("'", StringComparison.Ordinal))
         {
             return raw; // já é um literal quotado
         }

@@ -44,7 +44,8 @@ public sealed class PostgresSession : IDbSession
     public static async Task<PostgresSession> OpenAsync(string host, int port, string user, string password, string database, CancellationToken ct = default)
     {
         var conn = new NpgsqlConnection(ConnString(host, port, user, password, database));
-        await conn.OpenAsync(ct);
+        try { await conn.OpenAsync(ct); }
+        catch { conn.Dispose(); throw; }
         return new PostgresSession(conn);
     }
 

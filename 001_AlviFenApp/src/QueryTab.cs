@@ -202,6 +202,7 @@ public sealed class QueryTab : TabPage
     public void AssignAnalysisShortcut(int shortcut)
     {
         var marker = _analysisMarkers.SetShortcut(shortcut, CurrentLine());
+        NotifyAnalysisMarkersChanged();   // o atalho já vale, mesmo se a nota for cancelada
         EditAnalysisMarker(marker);
     }
 
@@ -461,7 +462,11 @@ public sealed class QueryTab : TabPage
 
         _resultNav.Visible = _grids.Count >= 2;
         if (sel >= 0 && sel < _resultNav.Items.Count)
+        {
+            _resultNav.SelectedIndexChanged -= OnNavSelectionChanged;   // só restaura a seleção: não navega (expandiria a grade recolhida)
             _resultNav.SelectedIndex = sel;
+            _resultNav.SelectedIndexChanged += OnNavSelectionChanged;
+        }
     }
 
     /// <summary>Vai ao resultado selecionado na lista lateral.</summary>
@@ -584,7 +589,7 @@ public sealed class QueryTab : TabPage
 
     public void ClearGrid()
     {
-        foreach (Control c in _resultsHost.Controls)
+        foreach (Control c in _resultsHost.Controls.Cast<Control>().ToList())
             c.Dispose();
         _resultsHost.Controls.Clear();
         _grids.Clear();

@@ -95,7 +95,7 @@ public sealed class ResultGrid : UserControl
 
     public void ApplyColumnOrder(IReadOnlyList<string> order)
     {
-        if (order.Count == 0 || _grid.Columns.Count == 0) return;
+        if (order.Count == 0 || _grid.Columns.Count == 0) { _suppressLayoutEvents = false; return; }   // sem ordem salva: a grade já pronta passa a avisar
         _suppressLayoutEvents = true;
         try
         {

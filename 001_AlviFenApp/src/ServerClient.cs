@@ -88,7 +88,7 @@ public sealed class ServerClient
     public async Task ReportAuditAsync(AuditEventDto e)
     {
         if (_token is null) { Buffer(e); return; }
-        try { await _http.PostAsJsonAsync("/api/audit", e); }
+        try { (await _http.PostAsJsonAsync("/api/audit", e)).EnsureSuccessStatusCode(); }
         catch { Buffer(e); }
     }
 
@@ -105,8 +105,8 @@ public sealed class ServerClient
         if (_token is null) return;
         while (_buffer.TryDequeue(out var ev))
         {
-            try { await _http.PostAsJsonAsync("/api/audit", ev); }
-            catch { _buffer.Enqueue(ev); break; }   // ainda offline → guarda de volta e sai
+            try { (await _http.PostAsJsonAsync("/api/audit", ev)).EnsureSuccessStatusCode(); }
+            catch { _buffer.Enqueue(ev); break; }   // ainda offline ou recusado → guarda de volta e sai
         }
         SaveBuffer();
     }

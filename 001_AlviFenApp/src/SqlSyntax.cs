@@ -52,6 +52,7 @@ public sealed class SqlSyntax
             _ => (Color.FromArgb(106, 153, 85), Color.FromArgb(206, 145, 120), Color.FromArgb(181, 206, 168),
                 Color.FromArgb(86, 156, 214), Color.FromArgb(220, 220, 170), Color.FromArgb(78, 201, 176)),
         };
+        foreach (var style in new[] { _comment, _string, _number, _keyword, _function, _table }) style.ForeBrush?.Dispose();
         _comment.ForeBrush = new SolidBrush(comment);
         _string.ForeBrush = new SolidBrush(str);
         _number.ForeBrush = new SolidBrush(number);

@@ -62,7 +62,7 @@ public sealed class WorkerClient : IAsyncDisposable, IDbSession
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
-            await server.WaitForConnectionAsync(timeout.Token).ConfigureAwait(false);
+            await server.WaitForConnectionAsync(timeout.Token).WaitAsync(timeout.Token).ConfigureAwait(false);   // o Mono não cancela a espera do pipe pelo token
             await FrameProtocol.WriteAsync(server, new IpcMessage { Kind = IpcKind.Hello, ProtocolVersion = 2 }, timeout.Token).ConfigureAwait(false);
             var hello = await FrameProtocol.ReadAsync(server, timeout.Token).ConfigureAwait(false);
             if (hello?.Kind != IpcKind.HelloOk)
@@ -74,12 +74,18 @@ public sealed class WorkerClient : IAsyncDisposable, IDbSession
         }
         catch (OperationCanceledException)
         {
-            var stderrText = await SafeReadStdErr(process).ConfigureAwait(false);
             server.Dispose();
-            TryKill(process);
+            TryKill(process);   // antes de ler o stderr: vivo, o worker não fecha o stderr e a leitura não termina
+            var stderrText = await SafeReadStdErr(process).ConfigureAwait(false);
             throw new TimeoutException(
                 "O worker não respondeu a tempo." +
                 (string.IsNullOrWhiteSpace(stderrText) ? "" : " " + stderrText));
+        }
+        catch
+        {
+            server.Dispose();   // pipe quebrado no aperto de mão: não deixa o pipe nem o processo para trás
+            TryKill(process);
+            throw;
         }
 
         return new WorkerClient(server, process);
@@ -122,10 +128,12 @@ public sealed class WorkerClient : IAsyncDisposable, IDbSession
             var results = new List<QueryOutcome>();
             var columns = new List<ColumnInfo>();
             var rows = new List<string[]>();
+            // Cancelar pede ao worker que pare; o lote é lido até o fim, para que nenhum frame dele fique no pipe.
+            using var cancel = ct.Register(() => _ = CancelAsync());
 
             while (true)
             {
-                var msg = await FrameProtocol.ReadAsync(_pipe, ct).ConfigureAwait(false);
+                var msg = await FrameProtocol.ReadAsync(_pipe, CancellationToken.None).ConfigureAwait(false);
                 if (msg is null)
                 {
                     results.Add(new QueryOutcome
