@@ -1,6 +1,6 @@
 -- Stand-in: o catálogo SYS de um servidor Sybase SQL Anywhere (SYS.SYSTABLE, SYS.SYSCOLUMN, …).
 -- Views sobre pg_catalog com os nomes e colunas do SQL Anywhere, só as que o worker
--- (003_AlviFenWorker/src/OdbcSession.cs) consulta. Cada schema do PostgreSQL faz o papel de
+-- (AlviFen.Worker/OdbcSession.cs) consulta. Cada schema do PostgreSQL faz o papel de
 -- um usuário dono (user_name em maiúsculas: o schema dba aparece como DBA).
 DROP SCHEMA IF EXISTS sys CASCADE;
 CREATE SCHEMA sys;
