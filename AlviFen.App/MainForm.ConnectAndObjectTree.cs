@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
 
             _client = session;
             _connItem = item;
-            _connected = item.Dsn;
+            _connectedDsn = item.Dsn;
             _connName = item.Name;
             _connPlatform = item.Dialect switch
             {

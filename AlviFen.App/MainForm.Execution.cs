@@ -82,7 +82,7 @@ public sealed partial class MainForm : Form
         string before = stmt[..rel];   // tudo antes do cursor (no comando atual)
         string after = stmt[rel..];    // tudo depois do cursor (no comando atual)
 
-        bool afterOp = Regex.IsMatch(before, @"\bon\s+$", RegexOptions.IgnoreCase);   // cursor logo após ON:
+        bool afterOn = Regex.IsMatch(before, @"\bon\s+$", RegexOptions.IgnoreCase);   // cursor logo após ON:
         bool afterWhere = Regex.IsMatch(before, @"\bwhere\s+$", RegexOptions.IgnoreCase); // cursor logo após WHERE:
 
         // Automático (digitando "where "/"on "): só age se o cursor tiver ACABADO de digitar o
@@ -90,49 +90,49 @@ public sealed partial class MainForm : Form
         // um join já preenchido nem roda no meio de palavras comuns no SQL.
         if (auto)
         {
-            if (!afterWhere && !afterOp) return;
+            if (!afterWhere && !afterOn) return;
             if (after.Trim().Length > 0) return;
         }
 
-        List<(string Table, string Alias)> ti;
-        if (afterOp)
+        List<(string Table, string Alias)> joinTables;
+        if (afterOn)
         {
             // Forma canônica: "FROM a [JOIN b]* ON " -> as duas últimas tabelas antes do ON formam o join.
-            var tabs = ParseFromJoin(before);
-            if (tabs.Count < 2)
+            var tables = ParseFromJoin(before);
+            if (tables.Count < 2)
             {
                 if (!auto) SetStatus("Preciso de 2 tabelas (FROM ... JOIN ...) antes do ON para sugerir o join.", false);
                 return;
             }
-            ti = [tabs[^2], tabs[^1]];
+            joinTables = [tables[^2], tables[^1]];
         }
         else
         {
             // Forma anterior: "FROM a JOIN b [..] <cursor> [..]" -> as duas primeiras tabelas do comando formam o join.
-            var tabs = ParseFromJoin(stmt);
-            if (tabs.Count < 2)
+            var tables = ParseFromJoin(stmt);
+            if (tables.Count < 2)
             {
                 if (!auto) SetStatus("Preciso de 2 tabelas (FROM ... JOIN ...) para sugerir o join.", false);
                 return;
             }
-            ti = [tabs[0], tabs[1]];
+            joinTables = [tables[0], tables[1]];
         }
-        string a = ti[0].Table, a2 = ti[0].Alias, b = ti[1].Table, b2 = ti[1].Alias;
+        string leftTable = joinTables[0].Table, leftAlias = joinTables[0].Alias, rightTable = joinTables[1].Table, rightAlias = joinTables[1].Alias;
 
-        var lines = (await _client.GetJoinKeysAsync(a, b)).Rows;
+        var keyPairs = (await _client.GetJoinKeysAsync(leftTable, rightTable)).Rows;
         if (tb.Text != text) return;   // o texto mudou enquanto as chaves chegavam: o cursor guardado não vale mais
-        if (lines == null || lines.Count == 0)
+        if (keyPairs == null || keyPairs.Count == 0)
         {
-            if (!auto) SetStatus($"Não achei chaves comuns entre {a} e {b}.", false);
+            if (!auto) SetStatus($"Não achei chaves comuns entre {leftTable} e {rightTable}.", false);
             return;
         }
-        string on = string.Join(" and ", lines.Select(p => $"{a2}.{p[0]} = {b2}.{p[1]}"));
+        string on = string.Join(" and ", keyPairs.Select(p => $"{leftAlias}.{p[0]} = {rightAlias}.{p[1]}"));
 
         // Insere logo após o cursor (há pelo menos o espaço digitado, então o join entra bem em seguida).
         tb.SelectionStart = caret;
         tb.SelectionLength = 0;
         tb.InsertText(on);
-        SetStatus($"Join preenchido: {a} × {b} ({lines.Count} chave(s)).", false);
+        SetStatus($"Join preenchido: {leftTable} × {rightTable} ({keyPairs.Count} chave(s)).", false);
     }
 
     /// <summary>FROM/JOIN clauses of a statement, as (table, alias) in order — alias defaults to the table name.</summary>
@@ -208,13 +208,13 @@ public sealed partial class MainForm : Form
 
             var firstError = results.FirstOrDefault(r => r.Kind == QueryOutcome.ResultKind.Error);
             int gridCount = results.Count(r => r.Kind == QueryOutcome.ResultKind.Rows);
-            long totalRows = results.Where(r => r.Kind == QueryOutcome.ResultKind.Rows).Sum(r => (long)r.RowCount);
+            long totalRows = results.Where(r => r.Kind == QueryOutcome.ResultKind.Rows).Sum(r => r.RowCount);
             long totalMs = results.Count > 0 ? results.Max(r => r.ElapsedMs) : 0;
 
             if (firstError is not null)
             {
-                string parens = string.IsNullOrEmpty(firstError.SqlState) ? "" : $"[{firstError.SqlState}] ";
-                SetStatus($"Erro: {parens}{firstError.Error}", isError: true);
+                string sqlStatePrefix = string.IsNullOrEmpty(firstError.SqlState) ? "" : $"[{firstError.SqlState}] ";
+                SetStatus($"Erro: {sqlStatePrefix}{firstError.Error}", isError: true);
             }
             else if (gridCount > 1)
             {
@@ -339,9 +339,9 @@ public sealed partial class MainForm : Form
             var firstError = results.FirstOrDefault(r => r.Kind == QueryOutcome.ResultKind.Error);
             if (firstError is not null)
             {
-                string parens = string.IsNullOrEmpty(firstError.SqlState) ? "" : $"[{firstError.SqlState}] ";
+                string sqlStatePrefix = string.IsNullOrEmpty(firstError.SqlState) ? "" : $"[{firstError.SqlState}] ";
                 _server.ReportAuditAsync(BuildAuditDto(sql, results));
-                return new(false, 0, "Erro ao gravar: " + parens + firstError.Error);
+                return new(false, 0, "Erro ao gravar: " + sqlStatePrefix + firstError.Error);
             }
             int affected = results.Where(r => r.Kind == QueryOutcome.ResultKind.NonQuery).Sum(r => r.AffectedRows);
             long totalMs = results.Count > 0 ? results.Max(r => r.ElapsedMs) : 0;

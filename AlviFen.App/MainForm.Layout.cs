@@ -164,9 +164,8 @@ public sealed partial class MainForm : Form
         AddMenuItem(tools, "Triggers...", "Ctrl+Shift+G", () => ShowObjectPicker("triggers"));
 
         _themeButton = new ToolStripMenuItem("Tema");
-        foreach (var th in Theme.All)
+        foreach (var theme in Theme.All)
         {
-            var theme = th;
             _themeButton.DropDownItems.Add(new ToolStripMenuItem(ThemeLabel(theme.Name), null, (_, _) => ApplyTheme(theme, persist: true))
             {
                 Tag = theme, Checked = theme.Name == _theme.Name
@@ -293,11 +292,11 @@ public sealed partial class MainForm : Form
 
     // ===== Editor: eventos, @menções e menu de contexto =====
 
-    private void AnalysisInputsChanged(object? sender, TextChangedEventArgs e) => _tabsDirty = true;
+    private void OnEditorTextChanged(object? sender, TextChangedEventArgs e) => _tabsDirty = true;
 
-    private void AnalysisLayoutChanged() => _tabsDirty = true;
+    private void OnAnalysisLayoutChanged() => _tabsDirty = true;
 
-    private void AnalysisMarkersEdit()
+    private void OnAnalysisMarkersChanged()
     {
         _tabsDirty = true;
         RefreshAnalysisMarkers();

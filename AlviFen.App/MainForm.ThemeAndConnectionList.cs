@@ -157,8 +157,8 @@ public sealed partial class MainForm : Form
             bool hasProfiles = profileAliases.Contains(alias);
             configHosts.TryGetValue(alias, out var entry);
             var detect = hasProfiles ? "" : " (detectar PostgreSQL)";
-            var host = entry?.HostName is { Length: > 0 } h ? "HostName: " + entry.HostName : "HostName: pelo ssh config";
-            var user = entry?.User is { Length: > 0 } u ? "User: " + entry.User : "User: pelo ssh config";
+            var host = entry?.HostName is { Length: > 0 } ? "HostName: " + entry.HostName : "HostName: pelo ssh config";
+            var user = entry?.User is { Length: > 0 } ? "User: " + entry.User : "User: pelo ssh config";
             var key = entry?.HasKey == true ? "chave SSH encontrada/configurada" : "sem IdentityFile explícito; pode usar ssh-agent ou chave padrão";
             var profile = hasProfiles ? "perfil PostgreSQL salvo" : "sem perfil PG salvo; descoberta automática via SSH/Docker";
             result.Add(new SshMenuHost(alias, alias + detect, $"{profile}. {host}. {user}. {key}."));

@@ -219,8 +219,7 @@ public sealed partial class MainForm : Form
             _progress.Minimum = 0;
             _progress.Maximum = 1000;
             var pct = progress.Percent ?? 0;
-            var value = Math.Clamp((int)Math.Round(pct * 10), 0, 1000);
-            _progress.Value = value;
+            _progress.Value = Math.Clamp((int)Math.Round(pct * 10), 0, 1000);
             _versionLabel.Text = _pendingUpdate == null
                 ? $"Baixando {Math.Clamp((int)Math.Round(pct), 0, 100)}%"
                 : $"Baixando {_pendingUpdate.PackageLabel} v{_pendingUpdate.Version} {Math.Clamp((int)Math.Round(pct), 0, 100)}%";
@@ -369,16 +368,16 @@ public sealed partial class MainForm : Form
         }
 
         if (TryHandleAnalysisMarkerShortcut(keyData)) return true;
-        if (keyData == (Keys)(Keys.Control | Keys.W)) { CloseActiveTab(); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.Alt | Keys.Z)) { Active?.UndoEdit(); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.Alt | Keys.Y)) { Active?.RedoEdit(); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.D)) { DuplicateBlock(); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.Shift | Keys.Up)) { Active?.MoveSelectedResult(-1); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.Shift | Keys.Down)) { Active?.MoveSelectedResult(1); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.J)) { _ = TryFillJoinAsync(false); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.Shift | Keys.F)) { Active?.OpenColumnFinder(); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.F)) { OpenEditorSearch(); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.H))
+        if (keyData == (Keys.Control | Keys.W)) { CloseActiveTab(); return true; }
+        if (keyData == (Keys.Control | Keys.Alt | Keys.Z)) { Active?.UndoEdit(); return true; }
+        if (keyData == (Keys.Control | Keys.Alt | Keys.Y)) { Active?.RedoEdit(); return true; }
+        if (keyData == (Keys.Control | Keys.D)) { DuplicateBlock(); return true; }
+        if (keyData == (Keys.Control | Keys.Shift | Keys.Up)) { Active?.MoveSelectedResult(-1); return true; }
+        if (keyData == (Keys.Control | Keys.Shift | Keys.Down)) { Active?.MoveSelectedResult(1); return true; }
+        if (keyData == (Keys.Control | Keys.J)) { _ = TryFillJoinAsync(false); return true; }
+        if (keyData == (Keys.Control | Keys.Shift | Keys.F)) { Active?.OpenColumnFinder(); return true; }
+        if (keyData == (Keys.Control | Keys.F)) { OpenEditorSearch(); return true; }
+        if (keyData == (Keys.Control | Keys.H))
         {
             try
             {
@@ -387,8 +386,8 @@ public sealed partial class MainForm : Form
             catch { }
             return true;
         }
-        if (keyData == Keys.F5 || keyData == (Keys)(Keys.Control | Keys.E)) { RunWholeScript(); return true; }
-        if (keyData == (Keys)(Keys.Control | Keys.Enter) || keyData == (Keys)(Keys.Alt | Keys.Enter)) { RunSelectionOrStatement(); return true; }
+        if (keyData == Keys.F5 || keyData == (Keys.Control | Keys.E)) { RunWholeScript(); return true; }
+        if (keyData == (Keys.Control | Keys.Enter) || keyData == (Keys.Alt | Keys.Enter)) { RunSelectionOrStatement(); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
@@ -430,7 +429,7 @@ public sealed partial class MainForm : Form
         if (_client == null) return;
         var client = _client;
         _client = null;
-        _connected = null;
+        _connectedDsn = null;
         _connItem = null;
         _connName = _connPlatform = null;
         _runButton.Enabled = false;
@@ -486,12 +485,12 @@ public sealed partial class MainForm : Form
         => kinds.SelectMany(k => _objects.TryGetValue(k, out var l) ? l.Select(o => o.Name) : Enumerable.Empty<string>());
 
     // events ---------------------------------------------------------
-    private void OnRestoreWindowRequested(object a, EventArgs b)
+    private void OnRestoreWindowRequested(object sender, EventArgs e)
     {
         RestoreWindow();
     }
 
-    private async void OnFormLoad(object a, EventArgs b)
+    private async void OnFormLoad(object sender, EventArgs e)
     {
         ApplyLayout();
         ApplyTheme(_theme, false);
@@ -500,7 +499,7 @@ public sealed partial class MainForm : Form
         _ = StartServerSessionAsync();
     }
 
-    private async void OnFormClosing(object a, FormClosingEventArgs b)
+    private async void OnFormClosing(object sender, FormClosingEventArgs e)
     {
         SaveLayout();
         await DisconnectAsync();
@@ -508,7 +507,7 @@ public sealed partial class MainForm : Form
         _sshTunnels.Clear();
     }
 
-    private void OnSaveTabsTick(object a, EventArgs b)
+    private void OnSaveTabsTick(object sender, EventArgs e)
     {
         if (_tabsDirty) { SaveTabsState(); _tabsDirty = false; }
     }

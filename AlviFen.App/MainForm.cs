@@ -81,7 +81,7 @@ public sealed partial class MainForm : Form
     private string? _sysDirectory;
     private string? _localIp;
     private IDbSession? _client;
-    private DsnInfo? _connected;
+    private DsnInfo? _connectedDsn;
     private ConnItem? _connItem;
     private readonly Dictionary<string, SshTunnel> _sshTunnels = new();
     private string? _connName;
@@ -141,8 +141,7 @@ public sealed partial class MainForm : Form
         IEnumerable<int>? collapsedResults = null,
         IEnumerable<SqlAnalysisMarker>? analysisMarkers = null)
     {
-        QueryTab tab = null!;
-        tab = new QueryTab(
+        var tab = new QueryTab(
             UniqueTabName(name ?? $"SQL {++_tabSeq}"),
             _theme,
             AutocompleteTables,
@@ -154,9 +153,9 @@ public sealed partial class MainForm : Form
         if (summed is not null || order is not null || collapsedResults is not null) tab.SetTabLayout(summed, order, collapsedResults);
         if (analysisMarkers is not null) tab.SetAnalysisMarkers(analysisMarkers);
         tab.ConnKey = connKey;
-        tab.Editor.TextChanged += AnalysisInputsChanged;
-        tab.AnalysisLayoutChanged += AnalysisLayoutChanged;
-        tab.AnalysisMarkersChanged += AnalysisMarkersEdit;
+        tab.Editor.TextChanged += OnEditorTextChanged;
+        tab.AnalysisLayoutChanged += OnAnalysisLayoutChanged;
+        tab.AnalysisMarkersChanged += OnAnalysisMarkersChanged;
         tab.Editor.KeyUp += (s, e) =>
         {
             if (e.KeyCode == Keys.D2 && ((Control.ModifierKeys & Keys.Shift) == Keys.Shift || MentionFragmentAtCursor(tab) is not null))
@@ -188,7 +187,7 @@ public sealed partial class MainForm : Form
     /// <summary>Restaura as abas salvas (sem conteúdo executado). Sem abas salvas → uma aba em branco.</summary>
     private void RestoreTabs()
     {
-        if (_settings.RestoreTabs && _settings.Tabs is { Count: > 0 } tabs)
+        if (_settings.RestoreTabs && _settings.Tabs is { Count: > 0 })
         {
             foreach (var t in _settings.Tabs) AddQueryTab(t.Name, t.Sql, t.Summed, t.ColumnOrder, t.ConnKey, t.CollapsedResults, t.AnalysisMarkers?.Select(m => new SqlAnalysisMarker { Line = m.Line, Shortcut = m.Shortcut, Note = m.Note }));
             if (_tabs.TabPages.Count > 0) _tabs.SelectedIndex = 0;
