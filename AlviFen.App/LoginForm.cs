@@ -72,8 +72,8 @@ public sealed class LoginForm : Form
     SetBusy("Entrando...");
     try
     {
-      var (ok, error, firstAccessRequired) = await _client.LoginAsync(Email, _password.Text);
-      if (ok || firstAccessRequired)
+      var (ok, error, offline) = await _client.LoginAsync(Email, _password.Text);
+      if (ok || offline)
       {
         SecureStore.Save(new SecureStore.Credentials(Email, _password.Text));
         DialogResult = DialogResult.OK;

@@ -417,7 +417,7 @@ public sealed class QueryTab : TabPage
                 }
             };
             rg.CloseRequested += CloseResultGrid;
-            rg.CollapseChanged += ToggleResultGrid;
+            rg.CollapseChanged += OnResultGridCollapseChanged;
         }
         LayoutResultGrids();
     }
@@ -530,7 +530,7 @@ public sealed class QueryTab : TabPage
     {
         if (!_grids.Remove(rg)) return;
         rg.CloseRequested -= CloseResultGrid;
-        rg.CollapseChanged -= ToggleResultGrid;
+        rg.CollapseChanged -= OnResultGridCollapseChanged;
         rg.LayoutChanged -= OnLayoutChanged;
         rg.Activated -= SelectInNav;
         LayoutResultGrids();
@@ -539,7 +539,7 @@ public sealed class QueryTab : TabPage
         OnLayoutChanged();
     }
 
-    private void ToggleResultGrid(ResultGrid rg)
+    private void OnResultGridCollapseChanged(ResultGrid rg)
     {
         SyncCollapsedResultIndexes();
         LayoutResultGrids();
@@ -584,7 +584,7 @@ public sealed class QueryTab : TabPage
     {
         if (o.Kind != QueryOutcome.ResultKind.Rows) return 64;
         var rows = (int)Math.Min(o.RowCount, 16);
-        return Math.Clamp(64 + rows * 22, 160, 460);
+        return Math.Clamp(64 + rows * 22, ResultGrid.MinimumExpandedHeight, 460);
     }
 
     public void ClearGrid()

@@ -22,6 +22,7 @@ public sealed class ResultGrid : UserControl
     public const int ResizeGripHeight = 8;
     private const int TotalsHeight = 22;
     private const int BottomResizeGrip = 10;
+    private const int IndicatorDotSpacing = 10;
 
     private readonly Label _header;
     private readonly Button _collapse;
@@ -161,7 +162,7 @@ public sealed class ResultGrid : UserControl
         _grid.CellValuePushed += OnCellValuePushed;
         _grid.ColumnHeaderMouseClick += (s, e) =>
         {
-            if (e.Button == MouseButtons.Left) OnHeaderClick(s, e);
+            if (e.Button == MouseButtons.Left) OnColumnHeaderClick(s, e);
             else if (e.Button == MouseButtons.Right && !_columnMenuOnMouseDown) ShowColumnMenu(e.ColumnIndex);   // Mono: sem CellMouseDown no cabeçalho
             _columnMenuOnMouseDown = false;
         };
@@ -255,7 +256,7 @@ public sealed class ResultGrid : UserControl
     private static int IndicatorTextPadding(ColumnIndicators indicators)
     {
         int count = MetadataIndicatorCount(indicators);
-        return count == 0 ? 0 : 6 + (count * BottomResizeGrip);
+        return count == 0 ? 0 : 6 + (count * IndicatorDotSpacing);
     }
 
     private void OnCellPainting(object? sender, DataGridViewCellPaintingEventArgs e)
@@ -286,7 +287,7 @@ public sealed class ResultGrid : UserControl
         using var border = new Pen(Color.FromArgb(180, 20, 20, 20));
         g.FillEllipse(brush, x, y, 7, 7);
         g.DrawEllipse(border, x, y, 7, 7);
-        x += BottomResizeGrip;
+        x += IndicatorDotSpacing;
     }
 
     public static int LayoutHeight(bool isCollapsed, int preferredHeight, bool hasTotals = false)
@@ -325,7 +326,7 @@ public sealed class ResultGrid : UserControl
         if (e.ColumnIndex >= 0 && e.ColumnIndex < row.Length) e.Value = row[e.ColumnIndex];
     }
 
-    private void OnHeaderClick(object? sender, DataGridViewCellMouseEventArgs e)
+    private void OnColumnHeaderClick(object? sender, DataGridViewCellMouseEventArgs e)
     {
         int col = e.ColumnIndex;
         if (col < 0 || _rows.Count == 0) return;
@@ -881,8 +882,8 @@ public sealed class ResultGrid : UserControl
         if (!(e.Control && e.KeyCode == Keys.C))
             return;
 
-        var (value, dbTypeName, singleCell) = CurrentCell();
-        if (!singleCell || _grid.SelectedCells.Count > 1)
+        var (value, dbTypeName, hasCell) = CurrentCell();
+        if (!hasCell || _grid.SelectedCells.Count > 1)
         {
             SqlCellClipboard.Clear();
             return;
@@ -894,8 +895,8 @@ public sealed class ResultGrid : UserControl
     // Item do menu da célula — copia a mesma string formatada para o clipboard do sistema.
     private void CopyCellForSql()
     {
-        var (value, dbTypeName, singleCell) = CurrentCell();
-        if (!singleCell)
+        var (value, dbTypeName, hasCell) = CurrentCell();
+        if (!hasCell)
         {
             _setStatus("Selecione uma célula.", false);
             return;
@@ -911,7 +912,7 @@ public sealed class ResultGrid : UserControl
     }
 
     // Célula atual -> (texto bruto da célula, tipo da coluna, encontrou uma célula válida?).
-    private (string value, string dbTypeName, bool singleCell) CurrentCell()
+    private (string value, string dbTypeName, bool hasCell) CurrentCell()
     {
         var current = _grid.CurrentCell;
         if (current is null)

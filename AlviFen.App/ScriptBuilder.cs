@@ -9,23 +9,22 @@ public static class ScriptBuilder
 {
     public static string Build(string qualified, IReadOnlyList<ColumnInfo> cols, ScriptKind kind)
     {
-        var list = qualified;
         var colList = cols.Select(c => c.Name).ToList();
         switch (kind)
         {
             case ScriptKind.Select:
-                return $"SELECT\r\n    {string.Join(",\r\n    ", colList)}\r\nFROM {list};\r\n";
+                return $"SELECT\r\n    {string.Join(",\r\n    ", colList)}\r\nFROM {qualified};\r\n";
             case ScriptKind.Insert:
-                return $"INSERT INTO {list} (\r\n    {string.Join(",\r\n    ", colList)}\r\n)\r\nVALUES (\r\n    " +
+                return $"INSERT INTO {qualified} (\r\n    {string.Join(",\r\n    ", colList)}\r\n)\r\nVALUES (\r\n    " +
                        string.Join(",\r\n    ", cols.Select(c => $"{Placeholder(c)}  /* {c.Name} {c.DisplayType} */")) + "\r\n);\r\n";
             case ScriptKind.Update:
-                return $"UPDATE {list} SET\r\n    " +
+                return $"UPDATE {qualified} SET\r\n    " +
                        string.Join(",\r\n    ", cols.Select(c => $"{c.Name} = {Placeholder(c)}  /* {c.DisplayType} */")) +
                        "\r\nWHERE /* condição */ 1 = 0;\r\n";
             case ScriptKind.Delete:
-                return $"DELETE FROM {list}\r\nWHERE /* condição */ 1 = 0;\r\n";
+                return $"DELETE FROM {qualified}\r\nWHERE /* condição */ 1 = 0;\r\n";
         }
-        return $"SELECT * FROM {list};\r\n";
+        return $"SELECT * FROM {qualified};\r\n";
     }
 
     public static string Placeholder(ColumnInfo c)
