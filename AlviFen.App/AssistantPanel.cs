@@ -23,7 +23,7 @@ public sealed class AssistantPanel : UserControl
     private readonly Panel _header;
     private readonly Label _title;
     private readonly Button _newSession, _hide;
-    private readonly ComboBox _agent;
+    private readonly ComboBox _agentCombo;
     private readonly CheckBox _includeContext;
     private readonly RichTextBox _chat;
     private readonly FastColoredTextBox _input;
@@ -63,11 +63,11 @@ public sealed class AssistantPanel : UserControl
 
         // Toolbar (agente + contexto)
         var bar = new Panel { Dock = DockStyle.Top, Height = 28, Padding = new Padding(4, 2, 4, 2) };
-        _agent = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
-        foreach (var a in agents) _agent.Items.Add(a.Display);
-        if (_agent.Items.Count > 0) _agent.SelectedIndex = 0;
+        _agentCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
+        foreach (var a in agents) _agentCombo.Items.Add(a.Display);
+        if (_agentCombo.Items.Count > 0) _agentCombo.SelectedIndex = 0;
         _includeContext = new CheckBox { Text = "Contexto", Checked = true, Dock = DockStyle.Right, AutoSize = true };
-        bar.Controls.Add(_agent); bar.Controls.Add(_includeContext);
+        bar.Controls.Add(_agentCombo); bar.Controls.Add(_includeContext);
 
         // Chat
         _chat = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 9.5f) };
@@ -117,13 +117,13 @@ public sealed class AssistantPanel : UserControl
         _html.ForeColor = t.StatusText; _html.BackColor = t.StatusBack;
         _chat.BackColor = t.EditorBack; _chat.ForeColor = t.EditorText;
         _input.BackColor = t.ListBack; _input.ForeColor = t.ListText;
-        _agent.BackColor = t.ListBack; _agent.ForeColor = t.ListText;
+        _agentCombo.BackColor = t.ListBack; _agentCombo.ForeColor = t.ListText;
         _includeContext.ForeColor = t.ChromeText;
     }
 
     public void FocusInput() => _input.Focus();
 
-    private AiAgentInfo? Selected => _agent.SelectedIndex >= 0 && _agent.SelectedIndex < _agents.Count ? _agents[_agent.SelectedIndex] : null;
+    private AiAgentInfo? Selected => _agentCombo.SelectedIndex >= 0 && _agentCombo.SelectedIndex < _agents.Count ? _agents[_agentCombo.SelectedIndex] : null;
 
     private async Task SendAsync()
     {

@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace AlviFen.App;
 
 /// Credenciais do MySQL persistidas cifradas (DPAPI) em
-/// %APPDATA%\AlfametaDbStudio\mysql.dat.
+/// %APPDATA%\AlviFen\mysql.dat.
 public static class MySqlConfigStore
 {
     private static string Path => System.IO.Path.Combine(

@@ -164,8 +164,8 @@ public sealed class NotebookDebugTab : TabPage
         _details.ForeColor = theme.EditorText;
         foreach (ToolStripItem it in _toolbar.Items)
         {
-            _ = it.BackColor = theme.Chrome;
-            _ = it.ForeColor = theme.ChromeText;
+            it.BackColor = theme.Chrome;
+            it.ForeColor = theme.ChromeText;
         }
     }
 
@@ -207,8 +207,8 @@ public sealed class NotebookDebugTab : TabPage
         return item;
     }
 
-    private string StatusFor(DebugStep step) => _executions.TryGetValue(step.StepId, out DebugStepExecution? ex)
-        ? ex switch
+    private string StatusFor(DebugStep step) => _executions.TryGetValue(step.StepId, out DebugStepExecution? execution)
+        ? execution switch
         {
             { Executed: false } => "Pendente",
             { Success: false } => "Erro",

@@ -8,7 +8,7 @@ namespace AlviFen.App;
 public sealed class PgSshForm : Form
 {
     public PgSshChoice? Result { get; private set; }
-    private readonly ComboBox _host = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly ComboBox _sshHost = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly TextBox _pgHost = new();
     private readonly TextBox _pgPort = new();
     private readonly TextBox _pgUser = new();
@@ -23,8 +23,8 @@ public sealed class PgSshForm : Form
         StartPosition = FormStartPosition.CenterParent;
         MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false;
 
-        foreach (var h in hosts) _host.Items.Add(h.Alias);
-        if (_host.Items.Count > 0) _host.SelectedIndex = 0;
+        foreach (var h in hosts) _sshHost.Items.Add(h.Alias);
+        if (_sshHost.Items.Count > 0) _sshHost.SelectedIndex = 0;
         _pgHost.Text = "localhost";
         var saved = PostgresConfigStore.Load();
         _pgPort.Text = saved.Port.ToString();
@@ -36,14 +36,14 @@ public sealed class PgSshForm : Form
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(14), RowCount = 8 };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        foreach (var c in new Control[] { _host, _pgHost, _pgPort, _pgUser, _pgPass, _pgDb }) c.Dock = DockStyle.Fill;
+        foreach (var c in new Control[] { _sshHost, _pgHost, _pgPort, _pgUser, _pgPass, _pgDb }) c.Dock = DockStyle.Fill;
 
         void Row(string label, Control c, int r)
         {
             layout.Controls.Add(new Label { Text = label, Anchor = AnchorStyles.Left, AutoSize = true }, 0, r);
             layout.Controls.Add(c, 1, r);
         }
-        Row("Host SSH:", _host, 0);
+        Row("Host SSH:", _sshHost, 0);
         Row("PG host (no SSH):", _pgHost, 1);
         Row("PG porta:", _pgPort, 2);
         Row("PG usuário:", _pgUser, 3);
@@ -55,9 +55,9 @@ public sealed class PgSshForm : Form
         var ok = new Button { Text = "Conectar", Width = 110, DialogResult = DialogResult.OK, Anchor = AnchorStyles.Right };
         ok.Click += (_, _) =>
         {
-            if (_host.SelectedItem is null) { DialogResult = DialogResult.None; return; }
+            if (_sshHost.SelectedItem is null) { DialogResult = DialogResult.None; return; }
             Result = new PgSshChoice(
-                (string)_host.SelectedItem,
+                (string)_sshHost.SelectedItem,
                 _pgHost.Text.Trim().Length == 0 ? "localhost" : _pgHost.Text.Trim(),
                 int.TryParse(_pgPort.Text.Trim(), out var p) ? p : 5432,
                 _pgUser.Text.Trim(),
@@ -72,7 +72,7 @@ public sealed class PgSshForm : Form
         Controls.Add(layout);
         AcceptButton = ok; CancelButton = cancel;
         BackColor = t.Chrome; ForeColor = t.ChromeText;
-        foreach (Control c in new Control[] { _host, _pgHost, _pgPort, _pgUser, _pgPass, _pgDb })
+        foreach (Control c in new Control[] { _sshHost, _pgHost, _pgPort, _pgUser, _pgPass, _pgDb })
         { c.BackColor = t.ListBack; c.ForeColor = t.ListText; }
     }
 }

@@ -16,7 +16,7 @@ public sealed class PostgresConfig
     public bool Enabled { get; set; } = true;
 }
 
-/// <summary>Persiste a configuração PostgreSQL em %APPDATA%\AlfametaDbStudio\pg.dat cifrada com o DPAPI do Windows.</summary>
+/// <summary>Persiste a configuração PostgreSQL em %APPDATA%\AlviFen\pg.dat cifrada com o DPAPI do Windows.</summary>
 public static class PostgresConfigStore
 {
     private static string Path => System.IO.Path.Combine(
@@ -29,8 +29,7 @@ public static class PostgresConfigStore
             if (!File.Exists(Path)) return new PostgresConfig();
             var protectedBytes = File.ReadAllBytes(Path);
             var raw = ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser);
-            var cfg = System.Text.Json.JsonSerializer.Deserialize<PostgresConfig>(Encoding.UTF8.GetString(raw));
-            return cfg ?? new PostgresConfig();
+            return System.Text.Json.JsonSerializer.Deserialize<PostgresConfig>(Encoding.UTF8.GetString(raw)) ?? new PostgresConfig();
         }
         catch { return new PostgresConfig(); }
     }

@@ -173,8 +173,7 @@ public sealed class PostgresSession : IDbSession
         {
             using var cmd = new NpgsqlCommand(sql, _conn);
             cmd.Parameters.AddWithValue("@s", s); cmd.Parameters.AddWithValue("@n", name);
-            var obj = await cmd.ExecuteScalarAsync(ct);
-            return obj is string ddl
+            return await cmd.ExecuteScalarAsync(ct) is string ddl
                 ? new IpcMessage { Kind = "definition_result", Definition = ddl }
                 : new IpcMessage { Kind = "definition_result", Error = "Definição não encontrada." };
         }

@@ -17,7 +17,7 @@ public sealed class SavedQuery
     public override string ToString() => Name;
 }
 
-/// <summary>Queries salvas do usuário (%APPDATA%\AlfametaDbStudio\queries.json).</summary>
+/// <summary>Queries salvas do usuário (%APPDATA%\AlviFen\queries.json).</summary>
 public sealed class SavedQueriesStore
 {
     private static string Path => System.IO.Path.Combine(

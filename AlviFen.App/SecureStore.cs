@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace AlviFen.App;
 
 /// <summary>
-/// Persiste a sessão logada (e-mail + senha) no <c>%APPDATA%\AlfametaDbStudio\session.dat</c>, protegida
+/// Persiste a sessão logada (e-mail + senha) no <c>%APPDATA%\AlviFen\session.dat</c>, protegida
 /// com DPAPI (CurrentUser). Se o arquivo estiver corrompido, ele é ignorado.
 /// </summary>
 public static class SecureStore

@@ -35,18 +35,18 @@ public sealed class SqlAutocompleteSource : IEnumerable<AutocompleteItem>
         var caret = Math.Clamp(_tb.SelectionStart, 0, text.Length);
 
         // token parcial sob o cursor (letras/dígitos/_)
-        int ts = caret; while (ts > 0 && IsIdent(text[ts - 1])) ts--;
+        int tokenStart = caret; while (tokenStart > 0 && IsIdent(text[tokenStart - 1])) tokenStart--;
 
         // limite da declaração: do ';' anterior até o próximo ';' — consultas múltiplas na mesma aba
         // não “vazam” umas para as outras (tabelas do FROM, aliases).
-        int start = ts > 0 ? text.LastIndexOf(';', ts - 1) : -1;
+        int start = tokenStart > 0 ? text.LastIndexOf(';', tokenStart - 1) : -1;
         start = start < 0 ? 0 : start + 1;
         int end = caret < text.Length ? text.IndexOf(';', caret) : -1;
         if (end < 0) end = text.Length;
         string stmt = text[start..end];
 
         // identificador antes do token parcial, precedido de '.' → contexto "qualificado": alias/tabela + ponto
-        int p = ts - 1;
+        int p = tokenStart - 1;
         if (p >= 0 && text[p] == '.')
         {
             var id = IdentEndingAt(text, p);
@@ -65,7 +65,7 @@ public sealed class SqlAutocompleteSource : IEnumerable<AutocompleteItem>
         }
 
         // contexto "from|join" → tabelas (temp primeiro, já que #tt é o caso comum)
-        if (LastClauseKeyword(text[start..ts]) is "from" or "join")
+        if (LastClauseKeyword(text[start..tokenStart]) is "from" or "join")
         {
             foreach (var it in TempTableItems())
                 yield return it;
