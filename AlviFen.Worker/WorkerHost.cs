@@ -148,7 +148,7 @@ internal static class WorkerHost
         await send(new IpcMessage
         {
             Kind = "fatal",
-            Error = $"Worker incompatível com este app: o app usa {got} e o worker, o protocolo {2}. " +
+            Error = $"Worker incompatível com este app: o app usa {got} e o worker, o protocolo 2. " +
                     "Reinstale o AlviFen (app e workers precisam ser da mesma versão).",
         });
         return 1;

@@ -20,27 +20,27 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
         public Task DisposeAsync() => Client.DisposeAsync().AsTask();
     }
 
-    private readonly WorkerClient _w;
-    public WorkerTests(OpenWorker w)
+    private readonly WorkerClient _client;
+    public WorkerTests(OpenWorker fixture)
     {
-        Assert.True(w.Open.Kind == "open_ok", w.Open.Error);
-        _w = w.Client;
+        Assert.True(fixture.Open.Kind == "open_ok", fixture.Open.Error);
+        _client = fixture.Client;
     }
 
     [Fact]
     public async Task Execute_returns_every_result_of_the_batch_then_errors()
     {
-        var results = await _w.ExecuteAsync("SELECT cliente_id, nome FROM cliente ORDER BY cliente_id; SELECT COUNT(*) AS n FROM pedido", 0);
+        var results = await _client.ExecuteAsync("SELECT cliente_id, nome FROM cliente ORDER BY cliente_id; SELECT COUNT(*) AS n FROM pedido", 0);
         Assert.Equal("Rows Rows", string.Join(" ", results.Select(r => r.Kind)));
         Assert.Equal(new[] { "cliente_id", "nome" }, results[0].Columns.Select(c => c.Name));
         Assert.Equal(new[] { "1", "Ana Souza" }, results[0].Rows[0]);
         Assert.Equal((3L, false), (results[0].RowCount, results[0].Truncated));
         Assert.Equal("5", results[1].Rows[0][0]);
 
-        var update = (await _w.ExecuteAsync("UPDATE pedido SET valor = valor WHERE cliente_id = 2", 0)).Single();
+        var update = (await _client.ExecuteAsync("UPDATE pedido SET valor = valor WHERE cliente_id = 2", 0)).Single();
         Assert.Equal((Kind.NonQuery, 2), (update.Kind, update.AffectedRows));
 
-        var error = (await _w.ExecuteAsync("SELECT * FROM nao_existe", 0)).Single();
+        var error = (await _client.ExecuteAsync("SELECT * FROM nao_existe", 0)).Single();
         Assert.Equal((Kind.Error, "42P01"), (error.Kind, error.SqlState));
         Assert.Contains("nao_existe", error.Error);
     }
@@ -49,14 +49,14 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
     public async Task Cancelling_a_running_batch_leaves_the_pipe_to_the_next_request()
     {
         using var cts = new CancellationTokenSource(500);
-        await _w.ExecuteAsync("SELECT pg_sleep(3); SELECT 7 AS n", 0, cts.Token);
-        Assert.Equal("1", (await _w.ExecuteAsync("SELECT 1", 0)).Single().Rows[0][0]);
+        await _client.ExecuteAsync("SELECT pg_sleep(3); SELECT 7 AS n", 0, cts.Token);
+        Assert.Equal("1", (await _client.ExecuteAsync("SELECT 1", 0)).Single().Rows[0][0]);
     }
 
     [Fact]
     public async Task Execute_truncates_past_max_rows()
     {
-        var result = (await _w.ExecuteAsync("SELECT * FROM pedido ORDER BY pedido_id", 2)).Single();
+        var result = (await _client.ExecuteAsync("SELECT * FROM pedido ORDER BY pedido_id", 2)).Single();
         Assert.Equal((2, 2L, true), (result.Rows.Count, result.RowCount, result.Truncated));
     }
 
@@ -68,7 +68,7 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
     [InlineData("triggers", "tr_pedido_valor")]
     public async Task ListObjects_lists_each_kind(string kind, string expected)
     {
-        var reply = await _w.ListObjectsAsync(kind);
+        var reply = await _client.ListObjectsAsync(kind);
         Assert.Equal(("object_list", null), (reply.Kind, reply.Error));
         Assert.Equal(expected.Split(','), reply.Objects!.Select(o => o.Name));
         Assert.All(reply.Objects!, o => Assert.Equal("DBA", o.Schema));
@@ -77,10 +77,10 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
     [Fact]
     public async Task ListColumns_flags_keys_and_indexes()
     {
-        var pedido = await _w.ListColumnsAsync("DBA", "pedido");
+        var pedido = await _client.ListColumnsAsync("DBA", "pedido");
         Assert.Equal(new[] { "pedido_id integer PK", "cliente_id integer FK", "valor numeric(10,2) null", "data_pedido date null" },
             pedido.Columns!.Select(c => $"{c.Name} {c.DisplayType}{(c.IsPrimaryKey ? " PK" : "")}{(c.IsForeignKey ? " FK" : "")}{(c.IsIndexed ? " IX" : "")}{(c.Nullable ? " null" : "")}"));
-        var cliente = await _w.ListColumnsAsync("", "cliente");
+        var cliente = await _client.ListColumnsAsync("", "cliente");
         Assert.Equal(new[] { "nome" }, cliente.Columns!.Where(c => c.IsIndexed).Select(c => c.Name));
         Assert.Equal(40, cliente.Columns!.Single(c => c.Name == "cidade").Size);
     }
@@ -91,7 +91,7 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
     [InlineData("triggers", "tr_pedido_valor", "CREATE TRIGGER tr_pedido_valor")]
     public async Task GetDefinition_returns_the_source(string kind, string name, string start)
     {
-        var reply = await _w.GetDefinitionAsync(kind, "DBA", name);
+        var reply = await _client.GetDefinitionAsync(kind, "DBA", name);
         Assert.Equal("definition_result", reply.Kind);
         Assert.StartsWith(start, reply.Definition);
     }
@@ -99,7 +99,7 @@ public class WorkerTests : IClassFixture<WorkerTests.OpenWorker>
     [Fact]
     public async Task GetJoinKeys_pairs_the_shared_columns()
     {
-        var reply = await _w.GetJoinKeysAsync("cliente", "pedido");
+        var reply = await _client.GetJoinKeysAsync("cliente", "pedido");
         Assert.Equal("join_keys_result", reply.Kind);
         Assert.Equal(new[] { new[] { "cliente_id", "cliente_id" } }, reply.Rows);
     }

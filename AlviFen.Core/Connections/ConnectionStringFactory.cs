@@ -4,8 +4,7 @@ namespace AlviFen.Core.Connections;
 
 /// <summary>
 /// Builds and parses ODBC connection strings. A DSN-based connection uses
-/// <c>DSN=&lt;name&gt;;</c> as specified (plan: "Verbinden via eine DSN: Connection-String
-/// <c>DSN=</c> die <c>&lt;DSN-Name&gt;</c>").
+/// <c>DSN=&lt;name&gt;;</c>.
 /// </summary>
 public static class ConnectionStringFactory
 {

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace AlviFen.Core.Debugging;
 
 /// <summary>
-/// Produz os SQLs do notebook de debug (SPEC-05 §7.8, T-UX-03), sem compilar PSM.
+/// Produz os SQLs do notebook de debug, sem compilar PSM.
 /// </summary>
 public static class NotebookStepSql
 {

@@ -202,10 +202,10 @@ public static class SqlProcedureStepParser
             yield break;
         }
 
-        var deleteSql = Regex.Match(sql, @"(?is)^\s*delete\s+from\s+(?<target>[#""\w.]+)");
-        if (deleteSql.Success)
+        var delete = Regex.Match(sql, @"(?is)^\s*delete\s+from\s+(?<target>[#""\w.]+)");
+        if (delete.Success)
         {
-            var target = CleanIdentifier(deleteSql.Groups["target"].Value);
+            var target = CleanIdentifier(delete.Groups["target"].Value);
             yield return CreateStep(stepId, statement, DebugStepKind.Delete, "Excluir de " + target, sql, target);
             yield break;
         }
@@ -437,14 +437,14 @@ public static class SqlProcedureStepParser
     private static (int Index, string Keyword) FindTopLevelControl(string sql)
     {
         var words = ScanWords(sql);
-        var caseDepth = 0;
+        var nestingDepth = 0;
 
         for (var i = 0; i < words.Count; i++)
         {
             var word = words[i].Word;
             if (word is "case" or "if")
             {
-                caseDepth++;
+                nestingDepth++;
                 continue;
             }
 
@@ -452,27 +452,27 @@ public static class SqlProcedureStepParser
             {
                 if (i + 1 < words.Count && words[i + 1].Word == "if")
                 {
-                    if (caseDepth == 0)
+                    if (nestingDepth == 0)
                     {
                         return (words[i].Index, "end if");
                     }
 
-                    caseDepth--;
+                    nestingDepth--;
                     i++;
                 }
-                else if (caseDepth > 0)
+                else if (nestingDepth > 0)
                 {
-                    caseDepth--;
+                    nestingDepth--;
                 }
                 continue;
             }
 
-            if (caseDepth == 0 && word == "elseif")
+            if (nestingDepth == 0 && word == "elseif")
             {
                 return (words[i].Index, "elseif");
             }
 
-            if (caseDepth == 0 && word == "else")
+            if (nestingDepth == 0 && word == "else")
             {
                 return (words[i].Index, "else");
             }
@@ -487,7 +487,7 @@ public static class SqlProcedureStepParser
     {
         var words = ScanWords(body);
 
-        var caseDepth = 0;
+        var nestingDepth = 0;
         var clauseIndex = -1;
         var blockEnd = -1;
         var tailKind = IfTail.None;
@@ -497,7 +497,7 @@ public static class SqlProcedureStepParser
             var word = words[i].Word;
             if (word is "case" or "if")
             {
-                caseDepth++;
+                nestingDepth++;
                 continue;
             }
 
@@ -505,30 +505,30 @@ public static class SqlProcedureStepParser
             {
                 if (i + 1 < words.Count && words[i + 1].Word == "if")
                 {
-                    if (caseDepth == 0)
+                    if (nestingDepth == 0)
                     {
                         blockEnd = words[i].Index;
                         break;
                     }
 
-                    caseDepth--;
+                    nestingDepth--;
                     i++;
                 }
-                else if (caseDepth > 0)
+                else if (nestingDepth > 0)
                 {
-                    caseDepth--;
+                    nestingDepth--;
                 }
                 continue;
             }
 
-            if (caseDepth == 0 && clauseIndex < 0 && word == "elseif")
+            if (nestingDepth == 0 && clauseIndex < 0 && word == "elseif")
             {
                 clauseIndex = words[i].Index;
                 tailKind = IfTail.ElseIf;
                 continue;
             }
 
-            if (caseDepth == 0 && clauseIndex < 0 && word == "else")
+            if (nestingDepth == 0 && clauseIndex < 0 && word == "else")
             {
                 clauseIndex = words[i].Index;
                 tailKind = IfTail.Else;

@@ -298,7 +298,7 @@ public class FastColoredTextBox : UserControl
         if (stack.Count > 100) stack.RemoveAt(0);
     }
 
-    private void Undo(List<(string Text, Place Caret)> from, List<(string Text, Place Caret)> to)
+    private void Restore(List<(string Text, Place Caret)> from, List<(string Text, Place Caret)> to)
     {
         if (from.Count == 0) return;
         var (text, caret) = from[^1];
@@ -634,8 +634,8 @@ public class FastColoredTextBox : UserControl
             case Keys.Insert when shift: Paste(); break;
             case Keys.X when ctrl: Cut(); break;
             case Keys.V when ctrl: Paste(); break;
-            case Keys.Z when ctrl: Undo(_undo, _redo); break;
-            case Keys.Y when ctrl: Undo(_redo, _undo); break;
+            case Keys.Z when ctrl: Restore(_undo, _redo); break;
+            case Keys.Y when ctrl: Restore(_redo, _undo); break;
             default: return;
         }
         e.Handled = true;
