@@ -50,32 +50,24 @@ public static class RowBlockCodec
             switch (blockColumn)
             {
                 case StringColumn stringColumn:
-                    var strings = stringColumn.Values;
-                    WriteStrings(output, strings);
+                    WriteStrings(output, stringColumn.Values);
                     break;
 
                 case ValueColumn<long> longColumn:
-                    var longValues = longColumn.Values;
-                    var longNulls = longColumn.Nulls;
-                    WriteValues(output, longNulls, rows, longValues);
+                    WriteValues(output, longColumn.Nulls, rows, longColumn.Values);
                     break;
 
                 case ValueColumn<double> doubleColumn:
-                    var doubleValues = doubleColumn.Values;
-                    var doubleNulls = doubleColumn.Nulls;
-                    WriteValues(output, doubleNulls, rows, doubleValues);
+                    WriteValues(output, doubleColumn.Nulls, rows, doubleColumn.Values);
                     break;
 
                 case ValueColumn<float> floatColumn:
-                    var floatValues = floatColumn.Values;
-                    var floatNulls = floatColumn.Nulls;
-                    WriteValues(output, floatNulls, rows, floatValues);
+                    WriteValues(output, floatColumn.Nulls, rows, floatColumn.Values);
                     break;
 
                 case ValueColumn<decimal> decimalColumn:
                     var decimalValues = decimalColumn.Values;
-                    var decimalNulls = decimalColumn.Nulls;
-                    WriteNulls(output, decimalNulls, rows);
+                    WriteNulls(output, decimalColumn.Nulls, rows);
                     // Os 4 inteiros de decimal.GetBits (lo, mid, hi, flags), 16 bytes por valor — round-trip exato,
                     // escala incluída.
                     Span<byte> span = output.GetSpan(16 * rows);
@@ -89,8 +81,7 @@ public static class RowBlockCodec
 
                 case ValueColumn<DateTime> dateColumn:
                     var dateValues = dateColumn.Values;
-                    var dateNulls = dateColumn.Nulls;
-                    WriteNulls(output, dateNulls, rows);
+                    WriteNulls(output, dateColumn.Nulls, rows);
                     Span<byte> dates = output.GetSpan(8 * rows);
                     for (var index = 0; index < rows; index++)
                     {
@@ -101,9 +92,7 @@ public static class RowBlockCodec
                     break;
 
                 case ValueColumn<bool> boolColumn:
-                    var boolValues = boolColumn.Values;
-                    var boolNulls = boolColumn.Nulls;
-                    WriteValues(output, boolNulls, rows, boolValues);
+                    WriteValues(output, boolColumn.Nulls, rows, boolColumn.Values);
                     break;
             }
         }
